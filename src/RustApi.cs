@@ -551,6 +551,49 @@ internal static class RustApi
 
     internal static int LicenseClear() => ty_license_clear();
 
+    internal static unsafe int LicenseSave(string json)
+    {
+        byte[] b = Encoding.UTF8.GetBytes(json);
+        fixed (byte* p = b)
+        {
+            return ty_license_save(p, (nuint)b.Length);
+        }
+    }
+
+    /// <summary>本地到期判定：返回判定 JSON。</summary>
+    internal static unsafe string LicenseEvaluate(string stateJson, long lastCheckMs)
+    {
+        byte[] b = Encoding.UTF8.GetBytes(stateJson);
+        fixed (byte* p = b)
+        {
+            return TakeString(ty_license_evaluate(p, (nuint)b.Length, lastCheckMs), ty_free_rs)
+                ?? throw CoreMissing("ty_license_evaluate");
+        }
+    }
+
+    /// <summary>授权服务调用：返回响应 JSON；'!' 开头的结果（服务不可达等）抛异常。</summary>
+    internal static unsafe string ApiCall(string op, string payloadJson, string? token, string appVersion)
+    {
+        byte[] o = Encoding.UTF8.GetBytes(op);
+        byte[] pl = Encoding.UTF8.GetBytes(payloadJson);
+        byte[] t = Encoding.UTF8.GetBytes(token ?? "");
+        byte[] v = Encoding.UTF8.GetBytes(appVersion);
+        string? text;
+        fixed (byte* po = o)
+        fixed (byte* pp = pl)
+        fixed (byte* pt = t)
+        fixed (byte* pv = v)
+        {
+            text = TakeString(ty_api_call(po, (nuint)o.Length, pp, (nuint)pl.Length, pt, (nuint)t.Length,
+                pv, (nuint)v.Length), ty_free_rs);
+        }
+        if (text is null)
+        {
+            throw CoreMissing("ty_api_call");
+        }
+        return text.StartsWith('!') ? throw new InvalidOperationException(text[1..]) : text;
+    }
+
     /// <summary>空串不分配，返回 IntPtr.Zero。</summary>
     private static IntPtr AllocUtf16(string s)
     {

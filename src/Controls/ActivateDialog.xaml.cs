@@ -16,7 +16,7 @@ public partial class ActivateDialog : ModalDialogBase
     {
         InitializeComponent();
         var id = RustApi.DeviceInfo();
-        DeviceCodeText.Text = id.code;
+        DeviceCodeText.Text = id.Item1;
         // Show the last known state straight away. The server check only runs after the window has
         // loaded.
         Render(LicenseRuntime.State ?? LicenseStore.Load());

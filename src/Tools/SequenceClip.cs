@@ -6,8 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using JallaVo;
-using static JallaVo.Core;
-using static JallaVo.UI;
+using JallaVo.Core;
 
 namespace JallaVo.Tools
 {

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Windows.Media.Imaging;
-using JallaVo.Core.Watermark;
+using static JallaVo.Core.Watermark;
 
 namespace JallaVo.Tools
 {

@@ -1,0 +1,86 @@
+using System.Windows;
+using JallaVo.Controls;
+using JallaVo.Core;
+
+namespace JallaVo;
+
+/// <summary>主窗口：左侧列出工具页，右侧显示选中的页；每页都先过授权闸门。</summary>
+public partial class MainWindow : Window, IModalOverlayHost
+{
+    private sealed record PageEntry(string Title, Func<FrameworkElement> Create)
+    {
+        public FrameworkElement? Page { get; set; }
+    }
+
+    private readonly List<PageEntry> _pages = new()
+    {
+    };
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        PageList.ItemsSource = _pages;
+        LicenseRuntime.StateChanged += () => Dispatcher.Invoke(ShowLicenseStatus);
+        ShowLicenseStatus();
+        Loaded += async (_, _) =>
+        {
+            await LicenseRuntime.InitializeAsync();
+            ShowLicenseStatus();
+            UpdateRuntime.Start(this);
+        };
+    }
+
+    private void ShowLicenseStatus() => LicenseText.Text = LicenseRuntime.StatusText;
+
+    private void OnPageSelected(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (PageList.SelectedItem is not PageEntry entry)
+        {
+            return;
+        }
+        if (!LicenseRuntime.EnsureUsable() && !(ActivateDialog.Show(this) && LicenseRuntime.EnsureUsable()))
+        {
+            PageList.SelectedItem = null;
+            PageHost.Content = null;
+            return;
+        }
+        if (entry.Page is null)
+        {
+            var page = entry.Create();
+            RoutedEventHandler? attach = null;
+            attach = (_, _) =>
+            {
+                page.Loaded -= attach;
+                ScrollRail.Attach(page);
+            };
+            page.Loaded += attach;
+            entry.Page = page;
+        }
+        if (entry.Page is IThemeAwarePage themed)
+        {
+            themed.ApplySystemTheme(Theme.IsDark);
+        }
+        PageHost.Content = entry.Page;
+    }
+
+    private void OnLicense(object sender, RoutedEventArgs e) => ActivateDialog.Show(this);
+
+    private async void OnCheckUpdate(object sender, RoutedEventArgs e) => await UpdateRuntime.CheckManualAsync(this);
+
+    public void ShowModalOverlay() => ModalOverlayFx.Show(OverlayLayer);
+
+    public void HideModalOverlay() => ModalOverlayFx.Hide(OverlayLayer);
+
+    public Rect? ModalAnchorRect
+    {
+        get
+        {
+            if (!IsLoaded)
+            {
+                return null;
+            }
+            var topLeft = PageHost.PointToScreen(new Point(0, 0));
+            return new Rect(topLeft.X, topLeft.Y, PageHost.ActualWidth, PageHost.ActualHeight);
+        }
+    }
+}
