@@ -7,6 +7,17 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        if (e.Args.Length == 3 && e.Args[0] == "--bench")
+        {
+            Shutdown(Infrastructure.MediaBench.Run(e.Args[1], e.Args[2]));
+            return;
+        }
+        if (e.Args.Length == 2 && e.Args[0] == "--selftest")
+        {
+            Core.MediaSelfTest.Run(e.Args[1]).ForEach(Console.WriteLine);
+            Shutdown(0);
+            return;
+        }
         DispatcherUnhandledException += (_, a) => CrashLog.Write(a.Exception, "Dispatcher");
         new MainWindow().Show();
     }

@@ -724,6 +724,58 @@ internal static class RustApi
         catch (DllNotFoundException) { return null; }
     }
 
+    /// <summary>
+    /// 透明像素压到黑底上（JPG 无透明通道）：输入输出都是 w×h 的直通 BGRA32，输出 alpha 全为 255。DLL 无则抛异常。
+    /// </summary>
+    public static unsafe byte[] FlattenBlack(byte[] bgra, int w, int h)
+    {
+        try
+        {
+            fixed (byte* p = bgra)
+            {
+                return TakeIfBlob(ift_flatten_black((IntPtr)p, (uint)w, (uint)h)) ?? throw CoreMissing("ift_flatten_black");
+            }
+        }
+        catch (EntryPointNotFoundException) { throw CoreMissing("ift_flatten_black"); }
+        catch (DllNotFoundException) { throw CoreMissing("ift_flatten_black"); }
+    }
+
+    /// <summary>把 PNG 字节包成 w×h 的 SVG 文本（UTF-8，内嵌 base64 图片）。DLL 无则抛异常。</summary>
+    public static unsafe byte[] SvgWrap(byte[] png, int w, int h)
+    {
+        try
+        {
+            fixed (byte* p = png)
+            {
+                return TakeIfBlob(ift_svg_wrap((IntPtr)p, (ulong)png.Length, (uint)w, (uint)h)) ?? throw CoreMissing("ift_svg_wrap");
+            }
+        }
+        catch (EntryPointNotFoundException) { throw CoreMissing("ift_svg_wrap"); }
+        catch (DllNotFoundException) { throw CoreMissing("ift_svg_wrap"); }
+    }
+
+    private static byte[]? TakeIfBlob(IntPtr handle)
+    {
+        if (handle == IntPtr.Zero)
+        {
+            return null;
+        }
+        try
+        {
+            var blob = Marshal.PtrToStructure<IfBlob>(handle);
+            var bytes = new byte[(int)blob.Len];
+            if (blob.Len > 0)
+            {
+                Marshal.Copy(blob.Data, bytes, 0, bytes.Length);
+            }
+            return bytes;
+        }
+        finally
+        {
+            ift_free_blob(handle);
+        }
+    }
+
     /// <summary>一个 Rust 字节体：内容复制一份再交还释放。</summary>
     private static byte[]? TakeBlob(IntPtr handle, out int len)
     {

@@ -49,7 +49,7 @@ internal static class MediaBench
                 var outPath = Path.Combine(outDir, $"{baseName}_{ext}.{(ext == "jpeg" ? "jpg" : ext)}");
                 try
                 {
-                    // Format index: 0 PNG, 1 JPEG, 2 WebP; PNG level 110.
+                    // Format index: 0 PNG, 1 JPEG, 2 WebP; PNG size budget 110%.
                     var result = MediaCore.CompressImage(src, outPath,
                         fmt, 122, 72, 0f, fmt == 0 ? 110 : 0, Cjpeg.Path);
                     // A success result alone is not trusted; the file must exist and be non-empty.
@@ -94,12 +94,12 @@ internal static class MediaBench
             runtime = "JallaVo",
             @params = new
             {
-                width = 122,
-                height = 72,
-                dpi = 0,
-                pngLevel = 110
+                colors = 122,
+                quality = 72,
+                dither = 0,
+                budgetPct = 110
             },
-            viper = Cjpeg.Path ?? "",
+            cjpeg = Cjpeg.Path ?? "",
             srcDir = Path.GetFullPath(srcDir),
             results = report
         };

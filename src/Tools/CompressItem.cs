@@ -19,11 +19,10 @@ public class CompressItem : INotifyPropertyChanged
     public BitmapSource? Thumbnail { get; set; }
 
     /// <summary>
-    /// Starts as null despite the non-nullable type; it stays null until a compressed result is
-    /// assigned.
+    /// Null until a compressed result is assigned.
     /// </summary>
-    private string _outputPath = null!;
-    public string OutputPath
+    private string? _outputPath;
+    public string? OutputPath
     {
         get => _outputPath;
         set { _outputPath = value; OnChanged(); }

@@ -306,7 +306,6 @@ namespace JallaVo.Tools
             if (string.IsNullOrEmpty(folder)) return;
             _running = true;
             StartBtn.IsEnabled = false; DownloadBtn.IsEnabled = false; OpenBtn.IsEnabled = false;
-            Directory.CreateDirectory(_tempDir);
 
             // Read all UI-bound values here on the dispatcher thread; the Task.Run lambda below
             // must only use these locals, because touching the combo boxes or text boxes from a
@@ -337,6 +336,7 @@ namespace JallaVo.Tools
             StatusText.Text = $"正在合成 {_frames.Count} 帧…";
             try
             {
+                Directory.CreateDirectory(_tempDir);
                 var r = await System.Threading.Tasks.Task.Run(() =>
                     MediaCore.ComposeAnimation(folder, outPath, fmt, mode, delay, loop, colors, q, cw, ch, fit));
                 if (!r.Ok) { StatusText.Text = string.IsNullOrEmpty(r.Message) ? "合成失败" : r.Message; return; }
