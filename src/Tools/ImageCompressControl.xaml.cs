@@ -58,8 +58,8 @@ namespace JallaVo.Tools
 
             // 带入上次选中的图片。
             SelectionRestore.Attach(this,
-                hasPending: () => _items.Count > 0,
-                restore: RestoreLastSelection);
+                () => _items.Count > 0,
+                RestoreLastSelection);
         }
 
         /// <summary>从共享记录带入图片并选中。</summary>

@@ -65,8 +65,8 @@ public partial class ImageCutoutManualControl : UserControl
         // 背景换色：量器只挂在导入页与主窗口，这里手动挂一份。
         BackdropSetting.Attach(BackdropCtl, this);
         SelectionRestore.Attach(this,
-            present: () => _src != null,
-            restoreLast: RestoreLastSelection);
+            () => _src != null,
+            RestoreLastSelection);
     }
 
     /// <summary>切到这个面板时，如果上个抠图任务留下了主页图库选择，把那张

@@ -10,6 +10,7 @@ using  System.Windows.Input;
 using  System.Windows.Media;
 using  System.Windows.Media.Imaging;
 using JallaVo.Core;
+using static JallaVo.Controls.VisualTree;
 namespace JallaVo.Tools;
 
 /// <summary>图像改色。</summary>

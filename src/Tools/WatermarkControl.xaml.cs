@@ -13,6 +13,7 @@ using Microsoft.Win32;
 using JallaVo.Controls;
 using JallaVo.Core;
 using static JallaVo.Core.Watermark;
+using static JallaVo.Controls.VisualTree;
 using SkBitmap = SkiaSharp.SKBitmap;
 using SkColor = SkiaSharp.SKColor;
 using SkImageInfo = SkiaSharp.SKImageInfo;
