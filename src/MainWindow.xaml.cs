@@ -1,6 +1,7 @@
 using System.Windows;
 using JallaVo.Controls;
 using JallaVo.Core;
+using JallaVo.Tools;
 
 namespace JallaVo;
 
@@ -14,6 +15,16 @@ public partial class MainWindow : Window, IModalOverlayHost
 
     private readonly List<PageEntry> _pages = new()
     {
+        new("格式转换", () => new ImageFormatTransferControl()),
+        new("图片压缩", () => new ImageCompressControl()),
+        new("动图合成", () => new WebpApngControl()),
+        new("纯色图生成", () => new ImageGenerateControl()),
+        new("智能抠图", () => new ImageCutoutControl()),
+        new("手动抠图", () => new ImageCutoutManualControl()),
+        new("批量重命名", () => new ImageRenameControl()),
+        new("数字图标", () => new MakeNumIconControl()),
+        new("视频压缩", () => new VideoCompressControl()),
+        new("视频信息", () => new VideoInfoControl()),
     };
 
     public MainWindow()
