@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 
 namespace JallaVo;
@@ -7,6 +8,11 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        if (e.Args.Length > 0 && OperatingSystem.IsWindows())
+        {
+            // A WinExe has no console of its own: print to the one it was started from.
+            AttachConsole(-1);
+        }
         if (e.Args.Length == 3 && e.Args[0] == "--bench")
         {
             Shutdown(Infrastructure.MediaBench.Run(e.Args[1], e.Args[2]));
@@ -21,4 +27,7 @@ public partial class App : Application
         DispatcherUnhandledException += (_, a) => CrashLog.Write(a.Exception, "Dispatcher");
         new MainWindow().Show();
     }
+
+    [DllImport("kernel32.dll")]
+    private static extern bool AttachConsole(int processId);
 }

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Media;
 using JallaVo.Controls;
 using JallaVo.Core;
 using JallaVo.Tools;
@@ -90,7 +91,9 @@ public partial class MainWindow : Window, IModalOverlayHost
             {
                 return null;
             }
-            var topLeft = PageHost.PointToScreen(new Point(0, 0));
+            // PointToScreen gives device pixels; the dialog places itself in device-independent units.
+            var toDip = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
+            var topLeft = toDip.Transform(PageHost.PointToScreen(new Point(0, 0)));
             return new Rect(topLeft.X, topLeft.Y, PageHost.ActualWidth, PageHost.ActualHeight);
         }
     }

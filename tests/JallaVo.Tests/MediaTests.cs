@@ -103,4 +103,37 @@ public class MediaTests : IDisposable
         Assert.All(results, x => Assert.True(x.GetProperty("ok").GetBoolean()));
         Assert.Equal(110, doc.RootElement.GetProperty("params").GetProperty("budgetPct").GetInt32());
     }
+
+    [Fact]
+    public void SelfTestReportsEachMediaCheck()
+    {
+        string data = Directory.CreateDirectory(Path.Combine(_dir, "testdata")).FullName;
+        File.Move(MakePng("01_solid.png"), Path.Combine(data, "01_solid.png"));
+        File.Move(MakePng("02.png", shift: 90), Path.Combine(data, "02.png"));
+
+        var lines = MediaSelfTest.Run(data);
+
+        Assert.Equal(5, lines.Count(l => l.StartsWith("[OK  ]")));
+        Assert.Contains(lines, l => l.StartsWith("[SKIP] 视频"));
+    }
+
+    [Fact]
+    public void PaletteCompressionStepsColoursDownToMeetTheBudget()
+    {
+        var rnd = new Random(7);
+        using var noise = new SKBitmap(128, 128);
+        for (int y = 0; y < 128; y++)
+            for (int x = 0; x < 128; x++)
+                noise.SetPixel(x, y, new SKColor((byte)rnd.Next(256), (byte)rnd.Next(256), (byte)rnd.Next(256)));
+        string src = Path.Combine(_dir, "noise.png");
+        using (var data = noise.Encode(SKEncodedImageFormat.Png, 100)) File.WriteAllBytes(src, data.ToArray());
+        long srcBytes = new FileInfo(src).Length;
+        string dst = Path.Combine(_dir, "budget.png");
+
+        var r = MediaCore.CompressImage(src, dst, 0, colors: 256, budgetPct: 25);
+
+        Assert.True(r.Ok, r.Message);
+        Assert.True(r.Palette < 256, $"palette {r.Palette}");
+        Assert.True(r.Bytes <= srcBytes * 25 / 100, $"{r.Bytes} of {srcBytes}");
+    }
 }
