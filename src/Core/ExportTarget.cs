@@ -3,7 +3,7 @@ using System.IO;
 namespace JallaVo.Core;
 
 /// <summary>
-/// 导出目标：单个结果走保存对话框（默认打开源文件所在文件夹），批量结果选一个文件夹；
+/// 导出目标：单个结果走保存对话框（默认打开源文件所在文件夹），批量结果存到一个文件夹或各自的源文件夹；
 /// 文件名规则（换扩展名、重名加序号）不依赖 WPF，可以直接测试。
 /// </summary>
 internal static class ExportTarget
@@ -69,12 +69,26 @@ internal static class ExportTarget
     }
 
     /// <summary>
-    /// 批量结果：选一个文件夹（从第一个源文件所在文件夹起），返回与 <paramref name="srcPaths"/>
-    /// 等长、同序的目标文件夹数组（每项都是所选文件夹）。取消返回 null。
+    /// 批量结果：返回与 <paramref name="srcPaths"/> 等长、同序的目标文件夹数组。源文件都在同一文件夹时
+    /// 选一个文件夹统一保存；来自多个文件夹时先问：各自存回源文件夹，还是统一存到一个文件夹。取消返回 null。
     /// </summary>
     public static string[]? BatchDirectories(IReadOnlyList<string> srcPaths, string title)
     {
-        string start = srcPaths.Select(SourceDirectory).FirstOrDefault(d => d != null) ?? SaveDirectory;
+        var dirs = srcPaths.Select(SourceDirectory).ToArray();
+        var plan = dirs.All(d => d != null) && dirs.Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1
+            ? BatchExportPlan.Ask
+            : BatchExportPlan.Unified;
+        if (plan == BatchExportPlan.Ask)
+        {
+            var answer = System.Windows.MessageBox.Show(
+                "这些文件来自不同的文件夹。\n是：各自保存到源文件所在的文件夹\n否：统一保存到一个文件夹",
+                title, System.Windows.MessageBoxButton.YesNoCancel, System.Windows.MessageBoxImage.Question);
+            if (answer == System.Windows.MessageBoxResult.Cancel) return null;
+            plan = answer == System.Windows.MessageBoxResult.Yes ? BatchExportPlan.PerSource : BatchExportPlan.Unified;
+        }
+        if (plan == BatchExportPlan.PerSource) return dirs!;
+
+        string start = dirs.FirstOrDefault(d => d != null) ?? SaveDirectory;
         using var dlg = new System.Windows.Forms.FolderBrowserDialog
         {
             Description = title,
