@@ -37,7 +37,6 @@ public partial class MainWindow : Window, IModalOverlayHost
         Loaded += async (_, _) =>
         {
             await LicenseRuntime.InitializeAsync();
-            ShowLicenseStatus();
             UpdateRuntime.Start(this);
         };
     }

@@ -69,7 +69,6 @@ internal static class Ffmpeg
             if (canceled || timedOut)
             {
                 try { proc.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-                proc.WaitForExit();
                 break;
             }
         }

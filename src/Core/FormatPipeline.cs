@@ -13,16 +13,21 @@ internal static class FormatPipeline
     {
         var bgra = src.Format == PixelFormats.Bgra32 ? src : new FormatConvertedBitmap(src, PixelFormats.Bgra32, null, 0);
         int w = bgra.PixelWidth, h = bgra.PixelHeight;
-        var px = new byte[w * h * 4];
-        bgra.CopyPixels(px, w * 4, 0);
+        byte[] Pixels()
+        {
+            var px = new byte[w * h * 4];
+            bgra.CopyPixels(px, w * 4, 0);
+            return px;
+        }
         switch (format)
         {
             case TargetFormat.Jpg:
-                var flat = BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgra32, null, RustApi.FlattenBlack(px, w, h), w * 4);
+                var flat = BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgra32, null, RustApi.FlattenBlack(Pixels(), w, h), w * 4);
                 return Encode(new JpegBitmapEncoder { QualityLevel = RustApi.QualityLevel(quality) ?? (int)Math.Round(quality * 100) }, flat);
             case TargetFormat.Webp:
                 using (var bmp = new SKBitmap(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Unpremul)))
                 {
+                    var px = Pixels();
                     System.Runtime.InteropServices.Marshal.Copy(px, 0, bmp.GetPixels(), px.Length);
                     using var data = bmp.Encode(SKEncodedImageFormat.Webp, (int)Math.Round(quality * 100));
                     return data.ToArray();
