@@ -24,6 +24,8 @@ public partial class MainWindow : Window, IModalOverlayHost
         new("手动抠图", () => new ImageCutoutManualControl()),
         new("批量重命名", () => new ImageRenameControl()),
         new("数字图标", () => new MakeNumIconControl()),
+        new("调整图片大小", () => new ImageResizeControl()),
+        new("图片转 PDF", () => new ImageToPdfControl()),
         new("视频压缩", () => new VideoCompressControl()),
         new("视频信息", () => new VideoInfoControl()),
     };

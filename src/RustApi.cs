@@ -80,6 +80,44 @@ internal static class RustApi
     [DllImport("colorsampler", CallingConvention = CallingConvention.Cdecl)]
     private static extern void ir_free(IntPtr canvas);
 
+    /// <summary>
+    /// 调整大小：把 BGRA32 源图（stride=srcW*4）缩放成 w×h 放到画布 (x,y)，其余为背景色。
+    /// 返回画布的预乘 BGRA（stride=canvasW*4）；null = DLL 没装或尺寸不合法。
+    /// </summary>
+    public static byte[]? Compose(byte[] bgra, int srcW, int srcH, int canvasW, int canvasH,
+        int x, int y, int w, int h, byte bgR, byte bgG, byte bgB, byte bgA)
+    {
+        IntPtr res;
+        try
+        {
+            unsafe
+            {
+                fixed (byte* p = bgra)
+                {
+                    res = ir_compose((IntPtr)p, (uint)srcW, (uint)srcH, (uint)canvasW, (uint)canvasH,
+                        x, y, w, h, bgR, bgG, bgB, bgA);
+                }
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+        if (res == IntPtr.Zero)
+        {
+            return null;
+        }
+        try
+        {
+            var c = Marshal.PtrToStructure<IrCanvas>(res);
+            var outBuf = new byte[(int)(c.Width * c.Height) * 4];
+            Marshal.Copy(c.Data, outBuf, 0, outBuf.Length);
+            return outBuf;
+        }
+        finally
+        {
+            ir_free(res);
+        }
+    }
+
     internal sealed class TransparentResult
     {
         public required byte[] Bgra { get; init; }

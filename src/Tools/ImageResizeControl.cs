@@ -260,8 +260,10 @@ public partial class ImageResizeControl : UserControl
         if (pos == "fill")
         {
             ImageX.Text = ImageY.Text = "0";
+            _sync = true;
             ImageW.Text = canvasW.ToString();
             ImageH.Text = canvasH.ToString();
+            _sync = false;
             return;
         }
 

@@ -9,3 +9,8 @@ mod webp;
 pub mod anim;
 pub mod compress;
 pub mod ift;
+pub mod ir;
+pub mod ni;
+pub mod px;
+pub mod rn;
+pub mod sc;
