@@ -125,9 +125,9 @@ pub unsafe extern "C" fn px_free_string(p: *mut RsString) {
     rs_string_free(p)
 }
 
-/// 页面（pt）按 scale 栅格化的像素宽高：高 32 位为宽，低 32 位为高，各至少 1。
+/// 页面（pt）按 scale 栅格化的像素宽高（与 PDFium 渲染一样向下取整）：高 32 位为宽，低 32 位为高，各至少 1。
 #[no_mangle]
 pub extern "C" fn px_raster(w_pt: f32, h_pt: f32, scale: f32) -> i64 {
-    let px = |v: f32| ((v * scale).round() as i64).max(1);
+    let px = |v: f32| ((v * scale) as i64).max(1);
     (px(w_pt) << 32) | px(h_pt)
 }
