@@ -26,6 +26,8 @@ public partial class MainWindow : Window, IModalOverlayHost
         new("数字图标", () => new MakeNumIconControl()),
         new("视频压缩", () => new VideoCompressControl()),
         new("视频信息", () => new VideoInfoControl()),
+        new("音频剪辑", () => new AudioClipControl()),
+        new("音频格式转换", () => new AudioFormatTransferControl()),
     };
 
     public MainWindow()

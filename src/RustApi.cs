@@ -931,6 +931,91 @@ internal static class RustApi
         catch (DllNotFoundException) { return null; }
     }
 
+    private static float[] AuFloats(IntPtr handle)
+    {
+        var bytes = TakeAu(handle) ?? Array.Empty<byte>();
+        var floats = new float[bytes.Length / sizeof(float)];
+        Buffer.BlockCopy(bytes, 0, floats, 0, floats.Length * sizeof(float));
+        return floats;
+    }
+
+    /// <summary>切出 [start, end) 秒的交织 PCM（可为空）。DLL 没装返回 null。</summary>
+    public static unsafe float[]? Slice(float[] interleaved, int frames, int channels, int rate, double start, double end)
+    {
+        try
+        {
+            fixed (float* p = interleaved)
+                return AuFloats(au_slice((IntPtr)p, (uint)frames, (uint)channels, (uint)rate, start, end));
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+    }
+
+    /// <summary>按 framesPerPart 依次接起首尾相连的各段交织 PCM。DLL 没装返回 null。</summary>
+    public static unsafe float[]? Concat(float[] interleaved, int[] framesPerPart, int channels)
+    {
+        try
+        {
+            fixed (float* p = interleaved)
+                return AuFloats(au_concat((IntPtr)p, Array.ConvertAll(framesPerPart, n => (uint)n), (uint)framesPerPart.Length, (uint)channels));
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+    }
+
+    /// <summary>视窗内每列的 [min, max]（各声道合并）。DLL 没装返回 null。</summary>
+    public static unsafe (float[] mins, float[] maxs)? Peaks(float[] interleaved, int frames, int channels, int columns,
+        int rate, double viewStart, double viewSeconds)
+    {
+        try
+        {
+            float[] all;
+            fixed (float* p = interleaved)
+                all = AuFloats(au_peaks((IntPtr)p, (uint)frames, (uint)channels, (uint)columns, (uint)rate, viewStart, viewSeconds));
+            // The native side returns every column's min, then every column's max.
+            int n = all.Length / 2;
+            return (all[..n], all[n..]);
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+    }
+
+    /// <summary>交织 f32 → s16 小端字节。DLL 没装返回 null。</summary>
+    public static unsafe byte[]? Pcm16(float[] interleaved, int frames, int channels)
+    {
+        try
+        {
+            fixed (float* p = interleaved)
+                return TakeAu(au_pcm16((IntPtr)p, (uint)frames, (uint)channels)) ?? Array.Empty<byte>();
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+    }
+
+    /// <summary>s16 PCM → 完整 WAV 文件。DLL 没装返回 null。</summary>
+    public static unsafe byte[]? Wav(byte[] pcm, int channels, int rate)
+    {
+        try
+        {
+            fixed (byte* p = pcm)
+                return TakeAu(au_wav((IntPtr)p, (ulong)pcm.Length, (uint)channels, (uint)rate)) ?? Array.Empty<byte>();
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+    }
+
+    /// <summary>s16 PCM → 完整 AIFF 文件。DLL 没装返回 null。</summary>
+    public static unsafe byte[]? Aiff(byte[] pcm, int channels, int rate, int frames)
+    {
+        try
+        {
+            fixed (byte* p = pcm)
+                return TakeAu(au_aiff((IntPtr)p, (ulong)pcm.Length, (uint)channels, (uint)rate, (uint)frames)) ?? Array.Empty<byte>();
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+    }
+
     /// <summary>生成纯色图。DLL 没装或生成失败返回 null。</summary>
     public static NpPixels? SolidGenerate(int width, int height, byte r, byte g, byte b, byte a,
         int rtl, int rtr, int rbr, int rbl, byte bgR, byte bgG, byte bgB, byte bgA)

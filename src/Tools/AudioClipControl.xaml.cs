@@ -59,7 +59,7 @@ public partial class AudioClipControl : UserControl
         _handleL.Width = _handleR.Width = _handleL.Height = _handleR.Height = 8;
 
         foreach (var f in AudioEngine.ExportFormats)
-            ExportFormat.Items.Add(new ComboBoxItem { Tag = f.Ext, Content = f.Label });
+            ExportFormat.Items.Add(new ComboBoxItem { Tag = f.Ext, Content = f.Name });
         ExportFormat.SelectedIndex = 0;
 
         WaveCanvas.SizeChanged += (_, _) => { if (_buffer != null) RenderWave(); };
@@ -67,7 +67,7 @@ public partial class AudioClipControl : UserControl
         // that event is ignored, and the explicit SyncExportUI call below does the first sync.
         _uiReady = true;          // Combo 项目都就绪后才响应格式切换
         SyncExportUI();
-        SelectionRestore.Attach(this, () => _sourcePath != null, RestoreLastSelection);
+        SelectionRestore.Attach(this, () => _sourcePath != "", RestoreLastSelection);
     }
 
     private void RestoreLastSelection()
@@ -650,7 +650,7 @@ public partial class AudioClipControl : UserControl
             var bytes = AudioEngine.Encode(_buffer, f.Format, bitrate);
             string defExt = "." + f.Ext2;
             string filter = f.Label + " 音频|*." + f.Ext2 + "|所有文件|*.*";
-            var path = ExportTarget.SinglePath(_sourcePath, _baseName + ".wav", defExt, "保存音频", filter);
+            var path = ExportTarget.SinglePath(_sourcePath, _baseName + defExt, defExt, "保存音频", filter);
             if (path == null) return;
             File.WriteAllBytes(path, bytes);
             ExportStatus.Text = "已导出：" + System.IO.Path.GetFileName(path) + "（" + FormatSize(bytes.Length) + "）";

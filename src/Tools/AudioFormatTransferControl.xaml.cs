@@ -189,7 +189,7 @@ public partial class AudioFormatTransferControl : UserControl
             }
 
         // 仅有损格式显示码率，其余隐藏
-        bool lossy = AudioEngine.ExportFormats.First(x => x.Format == _format).Lossy;
+        bool lossy = AudioEngine.ExportFormats.First(x => x.Fmt == _format).NeedsDialog;
         BitrateWrap.Visibility = lossy ? Visibility.Visible : Visibility.Collapsed;
 
         ResetResults();

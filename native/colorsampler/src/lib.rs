@@ -7,5 +7,6 @@ mod quant;
 mod webp;
 
 pub mod anim;
+pub mod audio;
 pub mod compress;
 pub mod ift;
