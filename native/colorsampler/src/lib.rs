@@ -7,6 +7,7 @@ mod quant;
 mod webp;
 
 pub mod anim;
+pub mod audio;
 pub mod compress;
 pub mod ift;
 pub mod ir;
