@@ -15,8 +15,9 @@ public partial class ActivateDialog : ModalDialogBase
     public ActivateDialog()
     {
         InitializeComponent();
-        var id = RustApi.DeviceInfo();
-        DeviceCodeText.Text = id.Item1;
+        // The core throws when it can read no machine id; the dialog still opens, without a code.
+        try { DeviceCodeText.Text = RustApi.DeviceInfo().Item1; }
+        catch (Exception) { DeviceCodeText.Text = "（无法读取机器码）"; }
         // Show the last known state straight away. The server check only runs after the window has
         // loaded.
         Render(LicenseRuntime.State ?? LicenseStore.Load());
@@ -175,11 +176,12 @@ public partial class ActivateDialog : ModalDialogBase
     private void OnBuy(object sender, RoutedEventArgs e)
     {
         if (_busy) return;
-        // The dialog is hidden, not closed, so it can come back if the purchase is cancelled. A
-        // null license number means cancelled.
-        Hide();
-        var licNo = PurchaseDialog.Show(Owner);
-        if (licNo == null) { Show(); Activate(); return; }
+        // The dialog is made invisible, not hidden: Hide() would end its ShowDialog and hand the
+        // caller false while the dialog lives on modeless. It owns the purchase dialog, so the
+        // main window's overlay stays up. A null license number means cancelled.
+        Opacity = 0;
+        var licNo = PurchaseDialog.Show(this);
+        if (licNo == null) { Opacity = 1; Activate(); return; }
         _changed = true;
         CloseWhileHidden(true);
     }

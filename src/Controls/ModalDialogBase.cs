@@ -212,8 +212,11 @@ public abstract class ModalDialogBase : Window
         }
         var duration = TimeSpan.FromMilliseconds(EnterDurationMs);
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
-        // FillBehavior.Stop hands each property back to its base value when the animation ends;
-        // opacity returns to 0 and only the running animation keeps the dialog visible.
+        // FillBehavior.Stop hands each property back to its base value when the animation ends,
+        // so the base values are set to the rest state first and the dialog stays visible.
+        host.Opacity = 1;
+        if (_scale != null) _scale.ScaleX = _scale.ScaleY = 1;
+        if (_translate != null) _translate.Y = 0;
         host.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, duration)
         {
             EasingFunction = ease,

@@ -21,7 +21,7 @@ internal static class UpdateClient
     public static async Task<UpdateInfo?> CheckAsync()
     {
         // The request body is serialised to JSON and sent through the core's "update.check" call.
-        var req = new { os = "windows", os_version = AppInfo.OsName, arch = AppInfo.Version, app_version = AppInfo.Version };
+        var req = new { os = "windows", os_version = AppInfo.OsName, arch = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant(), app_version = AppInfo.Version };
         string json;
         try
         {

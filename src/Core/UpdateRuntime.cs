@@ -78,8 +78,9 @@ internal static class UpdateRuntime
                 // reminded before; the set lives only in memory.
                 shouldReminded = !RemindedVersions.Add(info.LatestVersion);
             }
-            // A repeat reminder is skipped unless the update is forced.
-            if (shouldReminded && !info.Force) return;
+            // A silent check skips a repeat reminder unless the update is forced; a manual check
+            // always shows it.
+            if (shouldReminded && !info.Force && !manual) return;
 
             await owner.Dispatcher.InvokeAsync(() => UpdateDialog.Show(owner, info, info.Force));
         }
