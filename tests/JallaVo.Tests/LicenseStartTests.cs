@@ -3,6 +3,7 @@ using Xunit;
 
 namespace JallaVo.Tests;
 
+[Collection("Licence")]
 public class LicenseStartTests
 {
     [Fact]
