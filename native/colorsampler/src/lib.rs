@@ -15,3 +15,4 @@ pub mod ni;
 pub mod px;
 pub mod rn;
 pub mod sc;
+pub mod ty;
