@@ -8,4 +8,6 @@ mod webp;
 
 pub mod anim;
 pub mod compress;
+pub mod fp;
 pub mod ift;
+pub mod ttf;
