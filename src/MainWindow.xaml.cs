@@ -26,6 +26,8 @@ public partial class MainWindow : Window, IModalOverlayHost
         new("数字图标", () => new MakeNumIconControl()),
         new("视频压缩", () => new VideoCompressControl()),
         new("视频信息", () => new VideoInfoControl()),
+        new("序列帧播放器", () => new FramePlayerControl()),
+        new("图片生成字体", () => new PngToTtfControl()),
     };
 
     public MainWindow()

@@ -214,8 +214,7 @@ namespace JallaVo.Tools
                 var font = PngToTtf.Register(_ttf, opt.Family, "preview");
                 // If registration fails, the font bytes are still kept and Save stays enabled.
                 // Only the preview keeps its previous font.
-                if (font is null) BuildStatus.Text = "字体生成了，但预览加载失败（仍可保存）";
-                else PreviewText.FontFamily = font;
+                if (font is not null) PreviewText.FontFamily = font;
 
                 // The sample is rebuilt from the deduplicated code points, in row order, so it
                 // shows exactly the characters that were sent to Build.
@@ -230,6 +229,7 @@ namespace JallaVo.Tools
                     ? $"已生成 {result.Used} 个字形，{_ttf.Length / 1024.0:0.0} KB"
                     : $"已生成 {result.Used} 个字形；跳过：{string.Join("、", result.Missed.Take(3))}" +
                       $"{(result.Missed.Count > 3 ? $" 等 {result.Missed.Count} 张" : "")}";
+                if (font is null) BuildStatus.Text = "字体生成了，但预览加载失败（仍可保存）";
                 SaveHint.Text = RustApi.FontFileName(opt.Family);
             }
             catch (Exception ex)
