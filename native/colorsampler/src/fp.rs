@@ -166,10 +166,12 @@ pub extern "C" fn fp_next(cur: i32, len: i32, step: i32, loop_mode: i32) -> i32 
         return -1;
     }
     let next = cur.max(0) as i64 + step.max(1) as i64;
-    match next < len as i64 {
-        true => next as i32,
-        false if loop_mode != 0 => 0,
-        false => -1,
+    if next < len as i64 {
+        next as i32
+    } else if loop_mode != 0 {
+        0
+    } else {
+        -1
     }
 }
 
