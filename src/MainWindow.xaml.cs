@@ -30,6 +30,8 @@ public partial class MainWindow : Window, IModalOverlayHost
         new("视频信息", () => new VideoInfoControl()),
         new("音频剪辑", () => new AudioClipControl()),
         new("音频格式转换", () => new AudioFormatTransferControl()),
+        new("序列帧播放器", () => new FramePlayerControl()),
+        new("图片生成字体", () => new PngToTtfControl()),
     };
 
     public MainWindow()
