@@ -8,4 +8,7 @@ mod webp;
 
 pub mod anim;
 pub mod compress;
+pub mod ib;
 pub mod ift;
+pub mod it;
+pub mod rc;
