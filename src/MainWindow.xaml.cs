@@ -24,6 +24,9 @@ public partial class MainWindow : Window, IModalOverlayHost
         new("手动抠图", () => new ImageCutoutManualControl()),
         new("批量重命名", () => new ImageRenameControl()),
         new("数字图标", () => new MakeNumIconControl()),
+        new("图像改色", () => new ImageRecolorControl()),
+        new("亮度检测", () => new ImageBrightnessControl()),
+        new("透明区域检测", () => new ImageTransparentControl()),
         new("视频压缩", () => new VideoCompressControl()),
         new("视频信息", () => new VideoInfoControl()),
     };

@@ -108,6 +108,47 @@ internal static class RustApi
     [DllImport("colorsampler", CallingConvention = CallingConvention.Cdecl)]
     private static extern void ib_free(IntPtr result);
 
+    /// <summary>背景亮度分析（bgra 为直通 BGRA32，stride=w*4）。DLL 没装或没有参与统计的像素时返回 null。</summary>
+    public static BrightnessResult? AnalyzeBrightness(byte[] bgra, int w, int h, bool ignoreOutsideCircle)
+    {
+        if (w <= 0 || h <= 0 || bgra.Length < (long)w * h * 4)
+        {
+            return null;
+        }
+        IntPtr res;
+        try
+        {
+            unsafe
+            {
+                fixed (byte* p = bgra)
+                {
+                    res = ib_analyze((IntPtr)p, w, h, ignoreOutsideCircle ? 1 : 0);
+                }
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+        if (res == IntPtr.Zero)
+        {
+            return null;
+        }
+        try
+        {
+            var r = Marshal.PtrToStructure<IbResult>(res);
+            var hist = new int[256];
+            Marshal.Copy(r.Histogram, hist, 0, hist.Length);
+            return new BrightnessResult
+            {
+                Average = r.Average, BrightRatio = r.BrightRatio, NonBlackRatio = r.NonBlackRatio,
+                Histogram = hist, SourceWidth = w, SourceHeight = h
+            };
+        }
+        finally
+        {
+            ib_free(res);
+        }
+    }
+
     // ── 文件名规则 / 是否透明图 ─────────────────────────────────────────────
     [DllImport("colorsampler", CallingConvention = CallingConvention.Cdecl)]
     private static extern IntPtr rn_apply(
@@ -132,6 +173,55 @@ internal static class RustApi
 
     [DllImport("colorsampler", CallingConvention = CallingConvention.Cdecl)]
     private static extern void it_build_legend(byte[] outBytes, int w, int h, int scheme, int deep);
+
+    /// <summary>
+    /// 透明区域检测：alpha &lt; threshold 的像素分区、小于 minArea 的区域忽略，其余按配色标在底图上。
+    /// bgra 为直通 BGRA32，stride=w*4。DLL 没装或参数无效返回 null。
+    /// </summary>
+    public static TransparentResult? AnalyzeTransparent(byte[] bgra, int w, int h, int threshold, int minArea,
+        int scheme, bool deep, int baseKind, bool dim, bool strokeOn, byte r, byte g, byte b, int strokeW)
+    {
+        if (w <= 0 || h <= 0 || bgra.Length < (long)w * h * 4)
+        {
+            return null;
+        }
+        IntPtr res;
+        try
+        {
+            unsafe
+            {
+                fixed (byte* p = bgra)
+                {
+                    res = it_analyze((IntPtr)p, w, h, threshold, minArea, scheme, deep ? 1 : 0, baseKind,
+                        dim ? 1 : 0, strokeOn ? 1 : 0, r, g, b, strokeW);
+                }
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+        if (res == IntPtr.Zero)
+        {
+            return null;
+        }
+        try
+        {
+            var it = Marshal.PtrToStructure<ItResult>(res);
+            var px = new byte[it.Width * it.Height * 4];
+            var kept = new byte[it.Width * it.Height];
+            Marshal.Copy(it.Bgra, px, 0, px.Length);
+            Marshal.Copy(it.Kept, kept, 0, kept.Length);
+            return new TransparentResult
+            {
+                Bgra = px, Kept = kept, Width = it.Width, Height = it.Height,
+                TransCount = it.TransCount, FullCount = it.FullCount,
+                RegionCount = it.RegionCount, IgnoredRegions = it.IgnoredRegions, HasAlpha = it.HasAlpha != 0
+            };
+        }
+        finally
+        {
+            it_free(res);
+        }
+    }
 
     // ── 九宫格 9-Patch ────────────────────────────────────────────────────
     [DllImport("colorsampler", CallingConvention = CallingConvention.Cdecl)]
@@ -263,6 +353,75 @@ internal static class RustApi
 
     [DllImport("colorsampler", CallingConvention = CallingConvention.Cdecl)]
     private static extern void rc_free(IntPtr canvas);
+
+    /// <summary>
+    /// 改色：mode 0=纯色替换，1=保留明暗，2=按映射替换；a 为目标不透明度（0–1）。
+    /// bgra 为直通 BGRA32，stride=w*4，结果同格式。DLL 没装或参数无效返回 null。
+    /// </summary>
+    public static byte[]? Recolor(byte[] bgra, int w, int h, int mode, byte r, byte g, byte b, float a, RcMap[] maps)
+    {
+        if (w <= 0 || h <= 0 || bgra.Length < (long)w * h * 4)
+        {
+            return null;
+        }
+        IntPtr res;
+        try
+        {
+            unsafe
+            {
+                fixed (byte* p = bgra)
+                {
+                    res = rc_recolor((IntPtr)p, w, h, mode, r, g, b, a, maps, maps.Length);
+                }
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+        if (res == IntPtr.Zero)
+        {
+            return null;
+        }
+        try
+        {
+            var c = Marshal.PtrToStructure<RcCanvas>(res);
+            var outBuf = new byte[c.Width * c.Height * 4];
+            Marshal.Copy(c.Data, outBuf, 0, outBuf.Length);
+            return outBuf;
+        }
+        finally
+        {
+            rc_free(res);
+        }
+    }
+
+    /// <summary>主色（最多 8 个，像素多的在前）。DLL 没装返回 null。</summary>
+    public static List<(byte r, byte g, byte b)>? RecolorPalette(byte[] bgra, int w, int h)
+    {
+        if (w <= 0 || h <= 0 || bgra.Length < (long)w * h * 4)
+        {
+            return null;
+        }
+        var buf = new byte[8 * 3];
+        int n;
+        try
+        {
+            unsafe
+            {
+                fixed (byte* p = bgra)
+                {
+                    n = rc_palette((IntPtr)p, w, h, buf, buf.Length);
+                }
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+        var list = new List<(byte r, byte g, byte b)>();
+        for (int i = 0; i < n; i++)
+        {
+            list.Add((buf[i * 3], buf[i * 3 + 1], buf[i * 3 + 2]));
+        }
+        return list;
+    }
 
     // ── 图标导入 / 背景 ───────────────────────────────────────────────────
     [DllImport("colorsampler", CallingConvention = CallingConvention.Cdecl)]

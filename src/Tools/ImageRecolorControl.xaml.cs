@@ -259,7 +259,8 @@ public partial class ImageRecolorControl
     {
         // MainHex is passed as a delegate, not a string, so the row keeps following later target
         // colour edits.
-        var row = new MappingRowVm(new RecolorMapping(), () => RenderActive(), UpdateMappingActive)
+        MappingRowVm? row = null;
+        row = new MappingRowVm(new RecolorMapping(), () => RenderActive(), () => { _activeMapping = _rows.IndexOf(row!); UpdateMappingActive(); })
         {
             MainHex = CurrentTargetHex
         };
