@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.CompilerServices;
 using SkiaSharp;
 
 namespace JallaVo.Core;
@@ -25,7 +26,7 @@ internal static class BrightnessAnalyzer
         try
         {
             using var codec = SKCodec.Create(path);
-            if (codec == null) return Fail("无法解码 " + Path.GetFileName(path));
+            if (codec == null) return AnalyzeWpf(path, circle);
             var info = codec.Info.WithColorType(SKColorType.Bgra8888).WithAlphaType(SKAlphaType.Unpremul);
             using var bmp = SKBitmap.Decode(codec, info);
             if (bmp == null) return Fail("无法解码 " + Path.GetFileName(path));
@@ -36,6 +37,16 @@ internal static class BrightnessAnalyzer
         {
             return Fail("分析失败：" + ex.Message);
         }
+    }
+
+    /// <summary>SkiaSharp 解不了的格式（如页面列出的 TIFF）交给 WPF 解码；单独成方法，没有 WPF 的环境只在走到这里时才失败。</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static BrightnessResult AnalyzeWpf(string path, bool circle)
+    {
+        var src = PixelIo.Decode(path);
+        if (src == null) return Fail("无法解码 " + Path.GetFileName(path));
+        var bgra = PixelIo.StraightBgra(src, out int w, out int h);
+        return RustApi.AnalyzeBrightness(bgra, w, h, circle) ?? Fail("亮度分析核心缺失，或没有可统计的像素");
     }
 
     private static BrightnessResult Fail(string message) => new() { Error = message };
