@@ -7,11 +7,14 @@ mod quant;
 mod webp;
 
 pub mod anim;
+pub mod ap;
 pub mod audio;
+pub mod bg;
 pub mod compress;
 pub mod ift;
 pub mod ir;
 pub mod ni;
+pub mod np;
 pub mod px;
 pub mod rn;
 pub mod sc;
