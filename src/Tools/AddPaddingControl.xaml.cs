@@ -762,7 +762,7 @@ public partial class AddPaddingControl : UserControl
             item.ResultDisplay = Downscale(item.Result, 1200);
             // The renderer may shrink the padding when it does not fit the output size; the hint
             // below compares this value with the requested padding.
-            effectiveMin = result.EffectivePadding;
+            effectiveMin = Math.Min(effectiveMin, result.EffectivePadding);
         }
 
         // Enabled unconditionally once any file has been through the loop; OnSave still filters to
@@ -962,7 +962,7 @@ public partial class AddPaddingControl : UserControl
                 }
             }
             // The hint shows success colouring only when every file was saved.
-            ShowHint($"已保存 {saved} / {processed.Count} 张", saved == processed.Count);
+            ShowHint($"已保存 {saved} / {processed.Count} 张", saved != processed.Count);
         }
     }
 

@@ -58,7 +58,7 @@ void OnInsetChanged(object s,System.Windows.Controls.TextChangedEventArgs e){if(
 /// 100. _sync stops the echoed TextChanged from recomputing back. Values under 1 are left alone so
 /// the user can finish typing.
 /// </summary>
-void OnTargetChanged(object s,System.Windows.Controls.TextChangedEventArgs e){if(_sync||KeepRatio.IsChecked!=true)return;var changed=s==WidthBox?WidthBox:HeightBox;if(N(changed)<1)return;_sync=true;if(s==WidthBox)HeightBox.Text=System.Math.Max(1,System.Math.Round(N(WidthBox)/_ratio)).ToString();else WidthBox.Text=System.Math.Max(1,System.Math.Round(N(HeightBox)*_ratio)).ToString();_sync=false;Render();}
+void OnTargetChanged(object s,System.Windows.Controls.TextChangedEventArgs e){if(_sync)return;if(KeepRatio.IsChecked!=true){Render();return;}var changed=s==WidthBox?WidthBox:HeightBox;if(N(changed)<1)return;_sync=true;if(s==WidthBox)HeightBox.Text=System.Math.Max(1,System.Math.Round(N(WidthBox)/_ratio)).ToString();else WidthBox.Text=System.Math.Max(1,System.Math.Round(N(HeightBox)*_ratio)).ToString();_sync=false;Render();}
 /// <summary>
 /// The native result is premultiplied BGRA, hence Pbgra32 and a stride of Width*4.
 /// </summary>
