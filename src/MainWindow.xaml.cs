@@ -30,6 +30,11 @@ public partial class MainWindow : Window, IModalOverlayHost
         new("视频信息", () => new VideoInfoControl()),
         new("音频剪辑", () => new AudioClipControl()),
         new("音频格式转换", () => new AudioFormatTransferControl()),
+        new("点9图", () => new Image9PatchControl()),
+        new("批量点9图", () => new Image9PatchBatchControl()),
+        new("点9规则拷贝", () => new Image9PatchCopyControl()),
+        new("添加内边距", () => new AddPaddingControl()),
+        new("图标加背景", () => new AddToBgControl()),
     };
 
     public MainWindow()

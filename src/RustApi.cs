@@ -752,6 +752,41 @@ internal static class RustApi
         return segs;
     }
 
+    /// <summary>
+    /// 图片放进带内边距与背景色的画布（预乘 BGRA）；guides 为 <see cref="ParseNinePatch"/> 的结果时按 .9.png
+    /// 处理（输出多 1px 标记边框）。DLL 缺失时为 null。
+    /// </summary>
+    public static unsafe PaddedResult? RenderPadded(byte[] bgra, int w, int h, int canvasW, int canvasH, int padding,
+        bool keepRatio, byte r, byte g, byte b, double opacity, int[]? guides)
+    {
+        IntPtr res;
+        try
+        {
+            fixed (byte* p = bgra)
+            {
+                res = ap_render((IntPtr)p, w, h, canvasW, canvasH, padding, keepRatio ? 1 : 0, r, g, b, opacity,
+                    guides!, guides?.Length ?? 0);
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+        if (res == IntPtr.Zero)
+        {
+            return null;
+        }
+        try
+        {
+            var ap = Marshal.PtrToStructure<ApResult>(res);
+            var bytes = new byte[ap.Width * ap.Height * 4];
+            Marshal.Copy(ap.Data, bytes, 0, bytes.Length);
+            return new PaddedResult { PremultipliedBgra = bytes, Width = ap.Width, Height = ap.Height, EffectivePadding = ap.EffectivePadding };
+        }
+        finally
+        {
+            ap_free(res);
+        }
+    }
+
     // ── 图标转换：质量等级 ────────────────────────────────────────────────
 
     /// <summary>质量 → 等级。DLL 无则 null。</summary>
@@ -943,6 +978,127 @@ internal static class RustApi
         }
         catch (EntryPointNotFoundException) { return null; }
         catch (DllNotFoundException) { return null; }
+    }
+
+    /// <summary>
+    /// 边框标记：上、左、下、右各一组 0/1（长度 w-2、h-2、w-2、h-2）。边框上没有标记或 DLL 缺失时为 null。
+    /// </summary>
+    public static unsafe NpMarkers? DetectMarkers(byte[] bgra, int w, int h)
+    {
+        byte[]? m;
+        try
+        {
+            fixed (byte* p = bgra)
+            {
+                m = TakeBlob(np_detect((IntPtr)p, (uint)w, (uint)h), out _);
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+        if (m == null)
+        {
+            return null;
+        }
+        int cw = w - 2, ch = h - 2;
+        return new NpMarkers { Top = m[..cw], Left = m[cw..(cw + ch)], Bottom = m[(cw + ch)..(2 * cw + ch)], Right = m[(2 * cw + ch)..] };
+    }
+
+    /// <summary>
+    /// 单图渲染成 tw×th（预乘 BGRA）。nine 时源图带 1px 边框、按标记拉伸；否则四边 inset 固定、中部拉伸。
+    /// withBorder 时外加 1px 标记边框。DLL 缺失时为 null。
+    /// </summary>
+    public static unsafe NpPixels? RenderNinePatchSingle(byte[] bgra, int sw, int sh, bool nine,
+        byte[] top, byte[] left, byte[] bottom, byte[] right,
+        int insetL, int insetR, int insetT, int insetB, int tw, int th, bool withBorder)
+    {
+        try
+        {
+            fixed (byte* p = bgra, t = top, l = left, b = bottom, r = right)
+            {
+                return TakeCanvas(np_render_single((IntPtr)p, (uint)sw, (uint)sh, nine ? 1 : 0,
+                    (IntPtr)t, (IntPtr)l, (IntPtr)b, (IntPtr)r, insetL, insetR, insetT, insetB, tw, th, withBorder ? 1 : 0));
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+    }
+
+    private static NpSeg[] ToNpSegs(IReadOnlyList<StretchSegment> segs) => segs.Select(s => new NpSeg { A = s.A, B = s.B }).ToArray();
+
+    /// <summary>普通图按拉伸段排成 dstW×dstH，再缩放 fit 倍（预乘 BGRA）。DLL 缺失时为 null。</summary>
+    public static unsafe NpPixels? RenderNineSlice(byte[] bgra, int sw, int sh, IReadOnlyList<StretchSegment> hSegs,
+        IReadOnlyList<StretchSegment> vSegs, int dstW, int dstH, double fit)
+    {
+        var hs = ToNpSegs(hSegs);
+        var vs = ToNpSegs(vSegs);
+        try
+        {
+            fixed (byte* p = bgra)
+            {
+                return TakeCanvas(np_nineslice((IntPtr)p, (uint)sw, (uint)sh, hs, hs.Length, vs, vs.Length, dstW, dstH, fit));
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+    }
+
+    /// <summary>
+    /// 生成 .9.png 像素（含 1px 标记边框）：按 exportScale 缩放，拉伸段与内边距以 baseW×baseH 为准映射到本图；
+    /// padMode 0 不留白、1 按比例（padValue %）、2 固定像素。DLL 缺失时为 null。
+    /// </summary>
+    public static unsafe NpPixels? BuildNinePatch(byte[] bgra, int sw, int sh, int baseW, int baseH,
+        IReadOnlyList<StretchSegment> hSegs, IReadOnlyList<StretchSegment> vSegs, ContentPadding pad,
+        double exportScale, int padMode, double padValue)
+    {
+        var hs = ToNpSegs(hSegs);
+        var vs = ToNpSegs(vSegs);
+        try
+        {
+            fixed (byte* p = bgra)
+            {
+                return TakeCanvas(np_build((IntPtr)p, (uint)sw, (uint)sh, baseW, baseH, hs, hs.Length, vs, vs.Length,
+                    pad.Left, pad.Right, pad.Top, pad.Bottom, exportScale, padMode, padValue));
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+    }
+
+    /// <summary>解析源 .9.png 的拉伸段与内边距（坐标不含边框）。DLL 缺失时为 null。</summary>
+    public static unsafe NinePatchStretch? ParseNinePatchSource(byte[] bgra, int w, int h)
+    {
+        byte[]? raw;
+        try
+        {
+            fixed (byte* p = bgra)
+            {
+                raw = TakeBlob(np_parse((IntPtr)p, (uint)w, (uint)h), out _);
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+        if (raw == null)
+        {
+            return null;
+        }
+        // Layout: baseW, baseH, padL, padR, padT, padB, hn, (a, b)×hn, vn, (a, b)×vn.
+        var v = MemoryMarshal.Cast<byte, int>(raw).ToArray();
+        var st = new NinePatchStretch
+        {
+            BaseW = v[0],
+            BaseH = v[1],
+            Pad = new ContentPadding { Left = v[2], Right = v[3], Top = v[4], Bottom = v[5] }
+        };
+        int i = 6;
+        foreach (var segs in new[] { st.HSegs, st.VSegs })
+        {
+            int n = v[i++];
+            for (int k = 0; k < n; k++, i += 2)
+            {
+                segs.Add(new StretchSegment { A = v[i], B = v[i + 1] });
+            }
+        }
+        return st;
     }
 
     // ── 音频 ──────────────────────────────────────────────────────────────
