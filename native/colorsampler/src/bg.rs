@@ -22,14 +22,15 @@ pub unsafe extern "C" fn bg_layout(
     if out.is_null() || bg_w <= 0 || bg_h <= 0 || icon_w <= 0 || icon_h <= 0 || !(size_percent > 0.0) {
         return 0;
     }
-    let k = bg_w.min(bg_h) as f32 * size_percent / 100.0 / icon_w.max(icon_h) as f32;
-    let (w, h) = (icon_w as f32 * k, icon_h as f32 * k);
+    let side = bg_w.min(bg_h) as f64 * size_percent as f64 / 100.0;
+    let long = icon_w.max(icon_h) as f64;
+    let (w, h) = (icon_w as f64 * side / long, icon_h as f64 * side / long);
     *out = BgLayout {
-        icon_w: w,
-        icon_h: h,
-        x: (bg_w as f32 - w) / 2.0,
-        y: (bg_h as f32 - h) / 2.0,
-        radius: w.min(h) / 2.0 * radius_percent.clamp(0.0, 100.0) / 100.0,
+        icon_w: w as f32,
+        icon_h: h as f32,
+        x: ((bg_w as f64 - w) / 2.0) as f32,
+        y: ((bg_h as f64 - h) / 2.0) as f32,
+        radius: (w.min(h) / 2.0 * radius_percent.clamp(0.0, 100.0) as f64 / 100.0) as f32,
     };
     1
 }
