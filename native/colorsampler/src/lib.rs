@@ -7,7 +7,9 @@ mod quant;
 mod webp;
 
 pub mod anim;
+pub mod ap;
 pub mod audio;
+pub mod bg;
 pub mod compress;
 pub mod fp;
 pub mod ib;
@@ -15,6 +17,7 @@ pub mod ift;
 pub mod ir;
 pub mod it;
 pub mod ni;
+pub mod np;
 pub mod px;
 pub mod rc;
 pub mod rn;
