@@ -101,6 +101,52 @@ internal static class RustApi
     [DllImport("colorsampler", CallingConvention = CallingConvention.Cdecl)]
     private static extern void ic_free(IntPtr bmp);
 
+    /// <summary>
+    /// 按比例步骤链裁剪直通 BGRA32（stride=w*4），再给结果外接四角加圆角（mask：TL=1 TR=2 BL=4 BR=8）。
+    /// 返回预乘 BGRA + 新宽高；null = DLL 没装或结果为空。
+    /// </summary>
+    public static unsafe byte[]? ApplyClipChain(byte[] straightBgra, int w, int h, IcStep[] steps,
+        double corner, byte cornerMask, out int nw, out int nh)
+    {
+        nw = 0;
+        nh = 0;
+        if (w <= 0 || h <= 0 || straightBgra.Length < (long)w * h * 4)
+        {
+            return null;
+        }
+        IntPtr res;
+        try
+        {
+            fixed (byte* p = straightBgra)
+            {
+                res = ic_apply_chain((IntPtr)p, w, h, steps, steps.Length, (float)corner, cornerMask);
+            }
+        }
+        catch (EntryPointNotFoundException) { return null; }
+        catch (DllNotFoundException) { return null; }
+        if (res == IntPtr.Zero)
+        {
+            return null;
+        }
+        try
+        {
+            var b = Marshal.PtrToStructure<IcBitmap>(res);
+            if (b.Width <= 0 || b.Height <= 0 || b.Data == IntPtr.Zero)
+            {
+                return null;
+            }
+            var outBuf = new byte[b.Width * b.Height * 4];
+            Marshal.Copy(b.Data, outBuf, 0, outBuf.Length);
+            nw = b.Width;
+            nh = b.Height;
+            return outBuf;
+        }
+        finally
+        {
+            ic_free(res);
+        }
+    }
+
     // ── 背景分析 ──────────────────────────────────────────────────────────
     [DllImport("colorsampler", CallingConvention = CallingConvention.Cdecl)]
     private static extern IntPtr ib_analyze(IntPtr src, int w, int h, int ignoreOutsideCircle);

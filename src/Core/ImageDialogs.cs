@@ -273,7 +273,7 @@ public static class ImageEditorCore
         return fc;
     }
 
-    /// <summary>橡皮：Src=擦除（保留底图 RGB），Solid=仿修复（计算色块，弱选区内的 alpha 按 alpha 比例混合）。返回新画布。</summary>
+    /// <summary>橡皮：Transparent=擦除（保留底图 RGB），Color=仿修复（计算色块，弱选区内的 alpha 按 alpha 比例混合）。返回新画布。</summary>
     public static BitmapSource ApplyErase(BitmapSource board, Geometry sel, EraseFillKind mode, Color fillColor, double alpha)
     {
         var w = board.PixelWidth;
@@ -300,7 +300,7 @@ public static class ImageEditorCore
             var a = alphaMask[i + 3] / 255.0;
             // Pixels outside the selection are copied unchanged.
             if (a <= 0) { res[i] = dst[i]; res[i + 1] = dst[i + 1]; res[i + 2] = dst[i + 2]; res[i + 3] = dst[i + 3]; continue; }
-            if (mode == EraseFillKind.Src)
+            if (mode == EraseFillKind.Transparent)
             {
                 // 擦除：保留原图 RGB，目标选区内 alpha 按选区覆盖度缩小（0=保留原 alpha，1=完全透明）
                 var k = 1 - a;

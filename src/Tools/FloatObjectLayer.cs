@@ -125,7 +125,7 @@ namespace JallaVo.Tools
                 if (ReferenceEquals(o, EditingObject)) continue;
                 // 按屏幕物理像素绘制，否则高 DPI 屏上会被等比拉大发糊。
                 DpiScale m = VisualTreeHelper.GetDpi(this);
-                ImageEditorCore.DrawObject(dc, o, Scale, m.PixelsPerDip, drawShadow: true);
+                ImageEditorCore.DrawObject(dc, o, Scale, m.PixelsPerDip, preview: true);
             }
             // Selected can still point to an object that was taken out of Objects directly, so its
             // frame is drawn only while it is still in the list.

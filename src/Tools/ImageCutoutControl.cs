@@ -526,7 +526,7 @@ public partial class ImageCutoutControl : UserControl
            : BgWhite.IsChecked == true ? ImageCutout.Backdrop.White
            : BgCustom.IsChecked == true ? ImageCutout.Backdrop.Custom
            : ImageCutout.Backdrop.Transparent,
-        CustomBg = (CustomBgSwatch.Background as System.Windows.Media.SolidColorBrush)?.Color.ToString() ?? "#5F3EF8"
+        CustomBg = (CustomBgSwatch.Background as System.Windows.Media.SolidColorBrush)?.Color is { } cb ? $"#{cb.R:x2}{cb.G:x2}{cb.B:x2}{cb.A:x2}" : "#5F3EF8"
     };
 
     void OnProcess(object sender, RoutedEventArgs e)

@@ -656,7 +656,7 @@ public partial class ImageCutoutManualControl : UserControl
              : BgWhite.IsChecked == true ? Backdrop.White
              : BgCustom.IsChecked == true ? Backdrop.Custom
              : Backdrop.Transparent,
-        CustomBg = (CustomBgSwatch.Background as SolidColorBrush)?.Color.ToString() ?? "#ffffff",
+        CustomBg = (CustomBgSwatch.Background as SolidColorBrush)?.Color is { } cb ? $"#{cb.R:x2}{cb.G:x2}{cb.B:x2}{cb.A:x2}" : "#ffffff",
     };
 
     private void OnProcess(object? sender, RoutedEventArgs e)

@@ -135,7 +135,7 @@ public partial class ImageEditControl : UserControl, IThemeAwarePage
 
         ObjLayer.BoardWidth = _boardW;
         ObjLayer.BoardHeight = _boardH;
-        EraseLayer.ClearSelection(redraw: true);
+        EraseLayer.ClearSelection();
         _boardDisplay = null;
         _displayPw = 0;
         _displayPh = 0;
@@ -238,7 +238,7 @@ public partial class ImageEditControl : UserControl, IThemeAwarePage
         ObjLayer.Objects.Clear();
         ObjLayer.Select(null);
         _undoStack.Clear();
-        EraseLayer.ClearSelection(redraw: true);
+        EraseLayer.ClearSelection();
         UpdateFloatPanel();
         UpdateButtons();
     }
@@ -458,7 +458,7 @@ public partial class ImageEditControl : UserControl, IThemeAwarePage
                 PushUndo();
                 _board = ImageEditorCore.ApplyErase(_board, geo, EraseLayer.FillMode, EraseLayer.FillColor, EraseLayer.FillAlpha);
                 BoardContentChanged();
-                EraseLayer.ClearSelection(redraw: true);
+                EraseLayer.ClearSelection();
                 didErase = true;
             }
         }
@@ -466,7 +466,7 @@ public partial class ImageEditControl : UserControl, IThemeAwarePage
         if (ObjLayer.Objects.Count > 0)
         {
             PushUndo();
-            _board = ImageEditorCore.Compose(_board, ObjLayer.Objects);
+            _board = ImageEditorCore.Compose(_board, ObjLayer.Objects, 1.0);
             BoardContentChanged();
             ObjLayer.Objects.Clear();
             ObjLayer.Select(null);
@@ -967,7 +967,7 @@ public partial class ImageEditControl : UserControl, IThemeAwarePage
         EraseLayer.SelMode = SelModeFree.IsChecked == true ? SelectionModeKind.Free : SelectionModeKind.Rect;
         // Switching selection mode discards any selection in progress, because a rect and a free
         // path cannot convert into each other.
-        EraseLayer.ClearSelection(redraw: false); // 切换模式先重置已有选区
+        EraseLayer.ClearSelection(silent: true); // 切换模式先重置已有选区
         UpdateEraseHint();
     }
 
@@ -994,7 +994,7 @@ public partial class ImageEditControl : UserControl, IThemeAwarePage
         SetPickingColor(!EraseLayer.PickingColor);
     }
 
-    private void OnClearSelection(object sender, RoutedEventArgs e) => EraseLayer.ClearSelection(redraw: false);
+    private void OnClearSelection(object sender, RoutedEventArgs e) => EraseLayer.ClearSelection(silent: true);
 
     private void OnAddFloatImage(object sender, RoutedEventArgs e) => AddFloatImage();
     private void OnToggleFloatPopup(object sender, RoutedEventArgs e) => FloatPopup.IsOpen = !FloatPopup.IsOpen;

@@ -33,6 +33,9 @@ namespace JallaVo.Tools
         private void OnChanged(string n) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n)); }
     }
 
+    /// <summary>一步裁剪：选区占上一步结果的比例（0~1），Remove 为删除该区域（否则保留）。</summary>
+    internal readonly record struct ClipStep(double X, double Y, double W, double H, bool Remove);
+
     /// <summary>帧路径排序：自然序（10 不排在 2 前），序列命名如 a_3.png、a_10.png 顺序要符合直觉。
     /// Compare 无共享可变状态。</summary>
     internal sealed class NaturalComparer : IComparer<string>

@@ -304,7 +304,7 @@ public partial class WatermarkControl : UserControl
         DensityPercent = DensitySlider.Value,
         OpacityPercent = OpacitySlider.Value,
         FontSize = FontSlider.Value,
-        Kind = StyleBox.SelectedIndex == 1 ? FillKind.Outline : FillKind.Solid,
+        Kind = StyleBox.SelectedIndex == 1 ? FillKind.Stroke : FillKind.Fill,
         AngleDeg = AngleSlider.Value,
         TextColor = TextColorBox.Text,
         StrokeColor = StrokeColorBox.Text
