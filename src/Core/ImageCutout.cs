@@ -76,7 +76,7 @@ internal static class ImageCutout
         int kept;
         if (opt.Mode == CutMode.Auto)
         {
-            bgra = RustApi.CutoutAuto(src.Bytes, w, h, opt.Threshold, opt.MinArea, opt.Dilate, bgMode, r, g, b,
+            bgra = RustApi.CutoutAuto(BgraBytes(src), w, h, opt.Threshold, opt.MinArea, opt.Dilate, bgMode, r, g, b,
                        out kept)
                    ?? throw RustApi.CoreMissing("icu_auto");
         }
@@ -84,7 +84,7 @@ internal static class ImageCutout
         {
             // Click mode with no seeds still calls the core, passing an empty list.
             var pts = seeds ?? Array.Empty<(int X, int Y)>();
-            bgra = RustApi.CutoutClick(src.Bytes, w, h, pts, opt.Tolerance, bgMode, r, g, b, out kept)
+            bgra = RustApi.CutoutClick(BgraBytes(src), w, h, pts, opt.Tolerance, bgMode, r, g, b, out kept)
                    ?? throw RustApi.CoreMissing("icu_click");
         }
 
@@ -133,18 +133,29 @@ internal static class ImageCutout
         int kept;
         if (opt.Mode == CutMode.Auto)
         {
-            bgra = RustApi.CutoutAuto(src.Bytes, w, h, t.Threshold, t.MinArea, t.Dilate, 0, 0, 0, 0, out kept)
+            bgra = RustApi.CutoutAuto(BgraBytes(src), w, h, t.Threshold, t.MinArea, t.Dilate, 0, 0, 0, 0, out kept)
                    ?? throw RustApi.CoreMissing("icu_auto");
         }
         else
         {
             var pts = seeds ?? Array.Empty<(int X, int Y)>();
-            bgra = RustApi.CutoutClick(src.Bytes, w, h, pts, t.Tolerance, 0, 0, 0, 0, out kept)
+            bgra = RustApi.CutoutClick(BgraBytes(src), w, h, pts, t.Tolerance, 0, 0, 0, 0, out kept)
                    ?? throw RustApi.CoreMissing("icu_click");
         }
 
         // No size check here, so a zero-sized source makes the divisor zero.
         return (bgra, w, h, Math.Round(kept * 100d / (w * h), 1));
+    }
+
+    /// <summary>
+    /// The core reads BGRA32 bytes, but SKBitmap.Decode keeps for example a grey JPEG as Gray8, so
+    /// any other colour type is copied to Bgra8888 first.
+    /// </summary>
+    internal static byte[] BgraBytes(SKBitmap src)
+    {
+        if (src.ColorType == SKColorType.Bgra8888) return src.Bytes;
+        using var copy = src.Copy(SKColorType.Bgra8888);
+        return copy.Bytes;
     }
 
     /// <summary>

@@ -176,7 +176,7 @@ internal static class ManualCut
         {
             // Color keying in the core.
             var key = NumIcon.ParseColor(opt.Color) ?? SKColors.White;
-            var cutBgra = RustApi.ColorCut(baseBmp.Bytes, sw, sh, key.Red, key.Green, key.Blue,
+            var cutBgra = RustApi.ColorCut(ImageCutout.BgraBytes(baseBmp), sw, sh, key.Red, key.Green, key.Blue,
                 opt.Tolerance, out var kept) ?? throw RustApi.CoreMissing("mc_color_cut");
             return (cutBgra, sw, sh, kept);
         }

@@ -8,4 +8,8 @@ mod webp;
 
 pub mod anim;
 pub mod compress;
+pub mod ic;
+pub mod icu;
 pub mod ift;
+pub mod mc;
+pub mod wm;
