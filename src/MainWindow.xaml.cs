@@ -26,6 +26,7 @@ public partial class MainWindow : Window, IModalOverlayHost
         new("数字图标", () => new MakeNumIconControl()),
         new("视频压缩", () => new VideoCompressControl()),
         new("视频信息", () => new VideoInfoControl()),
+        new("视频截取", () => new VideoClipControl()),
     };
 
     public MainWindow()

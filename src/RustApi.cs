@@ -1885,8 +1885,8 @@ internal static class RustApi
         }
     }
 
-    /// <summary>拆切区间 (start, end, keyFrames, frames)。</summary>
-    public static (double Start, double End, ulong KeyFrames, ulong Frames)? ClipRange(
+    /// <summary>拆切区间 (start, end, startFrame, endFrame)。</summary>
+    public static (double Start, double End, ulong StartFrame, ulong EndFrame)? ClipRange(
         int mode, double a, double b, double duration, double fps, int total, out string? error)
     {
         error = null;
@@ -1911,8 +1911,8 @@ internal static class RustApi
                 error = text[1..];
                 return null;
             }
-            // The result must be exactly four tab-separated fields: start, end, key frames,
-            // frames. Parse throws on a malformed number, and the string is still freed.
+            // The result must be exactly four tab-separated fields: start, end, start frame,
+            // end frame. Parse throws on a malformed number, and the string is still freed.
             var p = text.Split('\t');
             if (p.Length != 4)
             {
@@ -1988,10 +1988,10 @@ internal static class RustApi
         }
     }
 
-    /// <summary>延长计划 (inputSeconds, freezes, trimStart, newSeconds, newFrames, frameRate, totalFrames)。
+    /// <summary>延长计划 (frameTime, insertTime, insertFrame, extendSecs, extendFrames, newDuration, newFrames)。
     /// 越界时 error 非空并返回 null；结果取不到也返回 null。</summary>
-    public static (double InputSeconds, double Freezes, ulong TrimStart, double NewSeconds,
-        ulong NewFrames, double FrameRate, ulong TotalFrames)? ExtendPlan(
+    public static (double FrameTime, double InsertTime, ulong InsertFrame, double ExtendSecs,
+        ulong ExtendFrames, double NewDuration, ulong NewFrames)? ExtendPlan(
         bool byFrames, double frameTime, double insertTime, double extendValue,
         double duration, double fps, int totalFrames, out string? error)
     {

@@ -17,7 +17,7 @@ internal static class VideoClip
     {
         // A null range means the input was rejected, and error then holds the reason.
         var range = RustApi.ClipRange(mode, a, b, duration, fps, total, out error);
-        return range.HasValue ? new Clip(range.Value.start, range.Value.end, range.Value.startFrame, range.Value.endFrame) : null;
+        return range.HasValue ? new Clip(range.Value.Start, range.Value.End, range.Value.StartFrame, range.Value.EndFrame) : null;
     }
 
     /// <summary>执行剪辑（阻塞；在后台线程调用）。</summary>

@@ -8,11 +8,12 @@ namespace JallaVo.Core;
 /// </summary>
 internal static class VideoCompress
 {
-    /// <summary>tcode: 1=720P,2=1080P；其他=原尺寸</summary>
+    /// <summary>tcode: 1=720P,2=1080P,3=480P；其他=原尺寸</summary>
     public static string ScaleFor(int resolution) => resolution switch
     {
         1 => "scale=-2:720,setsar=1",
         2 => "scale=-2:1080,setsar=1",
+        3 => "scale=-2:480,setsar=1",
         _ => "",
     };
 

@@ -11,7 +11,7 @@ internal static class VideoWider
     public sealed record Plan(double FrameTime, double InsertTime, ulong InsertFrame,
         double ExtendSecs, ulong ExtendFrames, double NewDuration, ulong NewFrames);
 
-    /// <summary>计算本次处理的各时间点与延长长度（Rust 核心 vw_extend_plan）。返回 null 表示输入非法，error 给原因。</summary>
+    /// <summary>计算本次处理的各时间点与延长长度（Rust 核心 vw_resolve）。返回 null 表示输入非法，error 给原因。</summary>
     public static Plan? Resolve(bool byFrames, double frameTime, double insertTime,
         double extendValue, double duration, double fps, int totalFrames, out string? error)
     {

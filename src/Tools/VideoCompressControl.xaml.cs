@@ -193,10 +193,14 @@ public partial class VideoCompressControl : UserControl
         var targets = new List<string>();
         foreach (var it in _items)
         {
-            // Targets are made unique inside the temp folder, so two sources with the same name do
-            // not overwrite each other's output.
+            // Targets are made unique inside the temp folder and against the targets already
+            // chosen (none exists on disk yet), so two sources with the same name do not
+            // overwrite each other's output.
             var name = Core.ExportTarget.BuildFileName(it.FileName, ".mp4");
-            targets.Add(Core.ExportTarget.UniqueFilePath(_tempDir, name));
+            var target = Core.ExportTarget.UniqueFilePath(_tempDir, name);
+            for (int n = 1; targets.Contains(target); n++)
+                target = Core.ExportTarget.UniqueFilePath(_tempDir, $"{Path.GetFileNameWithoutExtension(name)} ({n}).mp4");
+            targets.Add(target);
         }
 
         // 2) 压缩全部

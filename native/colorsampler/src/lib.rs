@@ -9,3 +9,4 @@ mod webp;
 pub mod anim;
 pub mod compress;
 pub mod ift;
+pub mod video;
