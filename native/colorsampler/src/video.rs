@@ -511,6 +511,7 @@ pub unsafe extern "C" fn vw_resolve(
 }
 
 /// 把 frame_png 循环成延长段，插到源视频的插入点；有音轨时在同一点插入等长静音。输入非法时为 null。
+/// 拼接后的帧率不一定可知（如 mkv 源），输出用 -r 钉在 fps 上，否则 ffmpeg 会无休止地补帧。
 /// # Safety
 /// 文本参数为 UTF-16 指针 + 字符数；len_out 可写。
 #[no_mangle]
@@ -545,7 +546,7 @@ pub unsafe extern "C" fn vw_extend_args(
         };
         let mut v = head(&i);
         push(&mut v, &["-loop", "1", "-framerate", &rate, "-t", &ext, "-i", &png,
-                       "-filter_complex", &video, "-map", "[v]", "-map", "0:a:0?", "-af", &audio]);
+                       "-filter_complex", &video, "-map", "[v]", "-map", "0:a:0?", "-af", &audio, "-r", &rate]);
         push(&mut v, &H264);
         push(&mut v, &["-crf", "18", "-c:a", "aac", "-b:a", "192k"]);
         push(&mut v, &PROGRESS);
