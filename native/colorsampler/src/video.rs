@@ -79,8 +79,14 @@ fn check_time(t: f64, duration: f64, what: &str) -> Result<(), String> {
 const H264: [&str; 6] = ["-c:v", "libx264", "-preset", "medium", "-pix_fmt", "yuv420p"];
 const PROGRESS: [&str; 3] = ["-progress", "pipe:1", "-nostats"];
 
-fn head(input: &str) -> Vec<String> {
-    ["-hide_banner", "-nostdin", "-v", "error", "-y", "-i", input].iter().map(|s| s.to_string()).collect()
+/// ffmpeg 的开头：静默、覆盖输出，seek 为 Some 时先跳到那个时间点再读 input。
+fn head(seek_to: Option<f64>, input: &str) -> Vec<String> {
+    let mut v: Vec<String> = ["-hide_banner", "-nostdin", "-v", "error", "-y"].iter().map(|s| s.to_string()).collect();
+    if let Some(t) = seek_to {
+        push(&mut v, &["-ss", &seek(t)]);
+    }
+    push(&mut v, &["-i", input]);
+    v
 }
 
 fn push(v: &mut Vec<String>, items: &[&str]) {
@@ -218,8 +224,9 @@ pub unsafe extern "C" fn fv_thumb_args_at(
 ) -> *mut u16 {
     answer(len_out, || {
         let (i, o) = (arg(input, input_len), arg(output, output_len));
-        Some(["-hide_banner", "-nostdin", "-v", "error", "-y", "-ss", &seek(time), "-i", &i,
-              "-frames:v", "1", "-update", "1", &o].join("\n"))
+        let mut v = head(Some(time), &i);
+        push(&mut v, &["-frames:v", "1", "-update", "1", &o]);
+        Some(v.join("\n"))
     })
 }
 
@@ -338,8 +345,8 @@ pub unsafe extern "C" fn vf_frame_args(
             "jpg" => vec!["-c:v".into(), "mjpeg".into(), "-q:v".into(), (2 + (100 - q) * 29 / 100).to_string()],
             _ => vec!["-c:v".into(), "libwebp".into(), "-quality".into(), q.to_string()],
         };
-        let mut v: Vec<String> = ["-hide_banner", "-nostdin", "-v", "error", "-y", "-ss", &seek(time), "-i", &i, "-frames:v", "1"]
-            .iter().map(|s| s.to_string()).collect();
+        let mut v = head(Some(time), &i);
+        push(&mut v, &["-frames:v", "1"]);
         v.extend(codec);
         push(&mut v, &["-update", "1", &o]);
         Some(v.join("\n"))
@@ -430,8 +437,8 @@ pub unsafe extern "C" fn vc_encode_args(
         if end <= start {
             return None;
         }
-        let mut v: Vec<String> = ["-hide_banner", "-nostdin", "-v", "error", "-y", "-ss", &seek(start), "-i", &i,
-            "-t", &format!("{:.6}", end - start), "-map", "0:v:0"].iter().map(|s| s.to_string()).collect();
+        let mut v = head(Some(start), &i);
+        push(&mut v, &["-t", &format!("{:.6}", end - start), "-map", "0:v:0"]);
         push(&mut v, &H264);
         push(&mut v, &["-crf", "18"]);
         push(&mut v, if has_audio != 0 { &["-map", "0:a:0?", "-c:a", "aac", "-b:a", "192k"] } else { &["-an"] });
@@ -544,7 +551,7 @@ pub unsafe extern "C" fn vw_extend_args(
             format!("asplit[a0][a1];[a0]atrim=end={ins},asetpts=PTS-STARTPTS[p];\
                      [a1]atrim=start={ins},asetpts=PTS-STARTPTS,adelay=delays={ms}:all=1[q];[p][q]concat=n=2:v=0:a=1")
         };
-        let mut v = head(&i);
+        let mut v = head(None, &i);
         push(&mut v, &["-loop", "1", "-framerate", &rate, "-t", &ext, "-i", &png,
                        "-filter_complex", &video, "-map", "[v]", "-map", "0:a:0?", "-af", &audio, "-r", &rate]);
         push(&mut v, &H264);
@@ -574,7 +581,7 @@ pub unsafe extern "C" fn vw_free_string(p: *mut u16, len: u32) {
 /// mode：4 H.264 CRF23，3 H.264 CRF30，1 H.264 固定 2000k，2 H.265 CRF28（带 tag）；
 /// scale 非空时作为 -vf。进度参数由 C# 侧追加在后面。
 fn compress_args(input: &str, output: &str, mode: i32, scale: &str, tag: &str) -> Vec<String> {
-    let mut v = head(input);
+    let mut v = head(None, input);
     if !scale.is_empty() {
         push(&mut v, &["-vf", scale]);
     }
