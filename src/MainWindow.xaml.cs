@@ -34,6 +34,7 @@ public partial class MainWindow : Window, IModalOverlayHost
         new("透明区域检测", () => new ImageTransparentControl()),
         new("视频压缩", () => new VideoCompressControl()),
         new("视频信息", () => new VideoInfoControl()),
+        new("视频截取", () => new VideoClipControl()),
         new("音频剪辑", () => new AudioClipControl()),
         new("音频格式转换", () => new AudioFormatTransferControl()),
         new("序列帧播放器", () => new FramePlayerControl()),

@@ -27,4 +27,5 @@ pub mod rn;
 pub mod sc;
 pub mod ttf;
 pub mod ty;
+pub mod video;
 pub mod wm;
