@@ -48,7 +48,7 @@ pub unsafe extern "C" fn an_free_rs(p: *mut RsString) {
 }
 
 /// 自然排序：数字段按数值比较（f2 在 f10 前），其余字符不分大小写。
-fn natural(a: &str, b: &str) -> Ordering {
+pub(crate) fn natural(a: &str, b: &str) -> Ordering {
     let (a, b): (Vec<char>, Vec<char>) = (a.chars().collect(), b.chars().collect());
     let (mut i, mut j) = (0, 0);
     while i < a.len() && j < b.len() {

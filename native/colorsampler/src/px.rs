@@ -1,7 +1,6 @@
 //! 图片 ↔ PDF 的排序、页高与文件名（C# RustApi.OrderPdfImages / PdfPageHeightMm / PdfOutputName / PdfPageName / PdfRasterSize）。
 
-use std::cmp::Ordering;
-
+use crate::anim::natural;
 use crate::ffi::{arg_string, guard, rs_string, rs_string_free, RsString};
 
 /// C# 侧 `PxOrderRaw`：Count 个 int 下标。
@@ -9,40 +8,6 @@ use crate::ffi::{arg_string, guard, rs_string, rs_string_free, RsString};
 pub struct PxOrder {
     count: i32,
     order: *mut i32,
-}
-
-/// 自然序比较：不分大小写，连续数字按数值比（img2 < img10）。
-fn natural(a: &str, b: &str) -> Ordering {
-    let (mut x, mut y) = (a.chars().peekable(), b.chars().peekable());
-    loop {
-        match (x.peek().copied(), y.peek().copied()) {
-            (None, None) => return Ordering::Equal,
-            (None, _) => return Ordering::Less,
-            (_, None) => return Ordering::Greater,
-            (Some(c), Some(d)) if c.is_ascii_digit() && d.is_ascii_digit() => {
-                let take = |it: &mut std::iter::Peekable<std::str::Chars>| {
-                    let mut s = String::new();
-                    while let Some(c) = it.next_if(|c| c.is_ascii_digit()) {
-                        s.push(c);
-                    }
-                    s.trim_start_matches('0').to_string()
-                };
-                let (m, n) = (take(&mut x), take(&mut y));
-                let o = m.len().cmp(&n.len()).then_with(|| m.cmp(&n));
-                if o != Ordering::Equal {
-                    return o;
-                }
-            }
-            (Some(c), Some(d)) => {
-                let o = c.to_lowercase().cmp(d.to_lowercase());
-                if o != Ordering::Equal {
-                    return o;
-                }
-                x.next();
-                y.next();
-            }
-        }
-    }
 }
 
 /// 按文件名自然序排列；同名（不分大小写）且同大小的视为同一张图，只留第一次出现的。
