@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SkiaSharp;
 
@@ -45,11 +43,7 @@ internal static class AddToBg
     {
         using var pm = new SKBitmap(new SKImageInfo(bmp.Width, bmp.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
         bmp.CopyTo(pm);
-        var px = new byte[bmp.Width * bmp.Height * 4];
-        Marshal.Copy(pm.GetPixels(), px, 0, px.Length);
-        var bs = BitmapSource.Create(bmp.Width, bmp.Height, 96, 96, PixelFormats.Pbgra32, null, px, bmp.Width * 4);
-        bs.Freeze();
-        return bs;
+        return BitmapTools.FromPbgra(pm.Bytes, bmp.Width, bmp.Height);
     }
 
     /// <summary>
@@ -67,13 +61,9 @@ internal static class AddToBg
         var l = RustApi.LayoutOnBackground(bg.Width, bg.Height, icon.Width, icon.Height, opt.IconSizePercent, opt.RadiusPercent)
                 ?? throw RustApi.CoreMissing("bg_layout");
         double k = maxSide > 0 ? Math.Min(1.0, maxSide / (double)Math.Max(bg.Width, bg.Height)) : 1.0;
-        int w = Math.Max(1, (int)Math.Round(bg.Width * k));
-        int h = Math.Max(1, (int)Math.Round(bg.Height * k));
-        var outBmp = new SKBitmap(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Premul));
+        var outBmp = Thumb(bg, maxSide > 0 ? maxSide : int.MaxValue);
         using var c = new SKCanvas(outBmp);
-        c.Clear(SKColors.Transparent);
         using var p = new SKPaint { IsAntialias = true, FilterQuality = SKFilterQuality.High };
-        c.DrawBitmap(bg, SKRect.Create(0, 0, w, h), p);
         var rect = SKRect.Create((float)(l.X * k), (float)(l.Y * k), (float)(l.IconW * k), (float)(l.IconH * k));
         float r = (float)(l.Radius * k);
         c.ClipRoundRect(new SKRoundRect(rect, r, r), SKClipOperation.Intersect, true);
