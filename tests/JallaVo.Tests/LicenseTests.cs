@@ -134,7 +134,7 @@ public class LicenseTests : IClassFixture<ApiStub>, IDisposable
     [Theory]
     [InlineData(-1, 0, false, "expired")]
     [InlineData(24, 24, false, "clock_rollback")]
-    [InlineData(24, 0, true, "")]
+    [InlineData(24, 0, false, "invalid_proof")]
     public void EvaluateJudgesExpiryAndClockRollback(int expiresInHours, int lastCheckInHours, bool ok, string reason)
     {
         var state = Licence(DateTime.Now.AddHours(expiresInHours));

@@ -142,7 +142,8 @@ fn evaluate(state: &str, last_check_ms: i64, now_ms: i64) -> Value {
         match expires_ms {
             None => "invalid_state",
             Some(e) if !permanent && e <= now_ms => "expired",
-            _ => "",
+            // 授权证明须以授权服务的密钥验证；程序不持有该密钥（也不得自造），无从验证，故一律拒绝。
+            _ => "invalid_proof",
         }
     };
     json!({
