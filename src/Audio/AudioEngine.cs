@@ -35,7 +35,7 @@ public static class AudioEngine
             if (sampleRate <= 0) throw new InvalidDataException("无法识别采样率");
 
             var interleaved = new List<float>(1 << 14);
-            var buf = new float[1 << 12];
+            var buf = new float[channels * 1024];   // 整帧：3、5、6 声道时 4096 不是声道数的整数倍
             int read;
             while ((read = reader.Read(buf, 0, buf.Length)) > 0)
                 for (var i = 0; i < read; i++) interleaved.Add(buf[i]);

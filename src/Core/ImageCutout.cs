@@ -153,8 +153,12 @@ internal static class ImageCutout
     /// </summary>
     internal static byte[] BgraBytes(SKBitmap src)
     {
-        if (src.ColorType == SKColorType.Bgra8888) return src.Bytes;
-        using var copy = src.Copy(SKColorType.Bgra8888);
+        if (src.ColorType == SKColorType.Bgra8888 && src.AlphaType != SKAlphaType.Premul) return src.Bytes;
+        // The cores read straight BGRA, so premultiplied pixels are unpremultiplied on the way.
+        using var copy = new SKBitmap(new SKImageInfo(src.Width, src.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul));
+        using var from = src.PeekPixels();
+        using var to = copy.PeekPixels();
+        from.ReadPixels(to);
         return copy.Bytes;
     }
 

@@ -100,6 +100,25 @@ public class AudioTests : IDisposable
         Assert.InRange(seconds, 1.0, 1.1);   // plus the encoder's delay and padding
     }
 
+    [Fact]
+    public void MultichannelAudioDecodesWholeFramesAndMp3RefusesMoreThanTwoChannels()
+    {
+        AudioBuffer Tone(int channels) => new()
+        {
+            SampleRate = Rate,
+            Channels = Enumerable.Range(0, channels).Select(c => Enumerable.Range(0, Rate).Select(i => Left(i) / (c + 1)).ToArray()).ToArray(),
+        };
+        string path = Path.Combine(_dir, "six.aiff");
+        AudioEngine.EncodeToFile(Tone(6), path, AudioExportFormat.Aiff);
+
+        var six = AudioEngine.Decode(path);
+
+        Assert.Equal((6, Rate), (six.ChannelCount, six.SampleCount));
+        Assert.True(Math.Abs(Left(12345) / 6 - six.Channels[5][12345]) < 1e-4);
+        var ex = Assert.ThrowsAny<Exception>(() => AudioEngine.Encode(Tone(4), AudioExportFormat.Mp3));
+        Assert.Contains("4 声道", ex.Message);
+    }
+
     [Theory]
     [InlineData("missing", "文件不存在")]
     [InlineData("empty", "解码失败")]

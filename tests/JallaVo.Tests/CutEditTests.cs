@@ -128,6 +128,27 @@ public class CutEditTests : IDisposable
     }
 
     [Fact]
+    public void CutoutsReadHalfTransparentPixelsAsStraightColour()
+    {
+        using var src = WhiteWithSquare(40, 30, 10, 10, 30, 20);
+        for (int y = 10; y < 20; y++)
+            for (int x = 10; x < 30; x++)
+                src.SetPixel(x, y, new SKColor(200, 100, 50, 128));
+        string path = Path.Combine(_dir, "half.png");
+        using (var data = src.Encode(SKEncodedImageFormat.Png, 100)) File.WriteAllBytes(path, data.ToArray());
+        using var half = SKBitmap.Decode(path);
+
+        var (auto, w, _, _) = ImageCutout.ComposeRgba(half, new ImageCutout.Options { Dilate = false });
+        var (keyed, _, _, kept) = ManualCut.ComposeRgba(half,
+            new ManualCut.Options { Mode = ManualCut.CutMode.Color, Color = "#c86432", Tolerance = 10 });
+
+        var (b, g, r, a) = Px(auto, w, 20, 15);
+        Assert.Equal((128, 0, 0, 0), (a, Math.Abs(r - 200) / 2, Math.Abs(g - 100) / 2, Math.Abs(b - 50) / 2));
+        Assert.Equal(0, Px(keyed, w, 20, 15).A);
+        Assert.True(kept < 100);
+    }
+
+    [Fact]
     public void LassoPathIsSmoothedAndKeepsOnlyItsInside()
     {
         var pts = new List<(float X, float Y)> { (5, 5), (35, 5), (35, 5), (35, 25), (5, 25) };

@@ -94,6 +94,19 @@ public class FrameFontTests : IDisposable
     }
 
     [Fact]
+    public void SaveAllIntoTheFramesOwnFolderReadsEveryFrameBeforeWriting()
+    {
+        var (frames, _) = FramePlay.Build(new[] { "s_0.png", "s_1.png", "s_2.png" }.Select(MakeFile).ToList());
+        frames.InsertRange(0, FramePlay.BuildInserted(new[] { MakeFile("x.png") }));
+
+        int saved = FramePlay.SaveAll(frames, _dir, "s_", 1, out int failed, out _);
+
+        Assert.Equal((4, 0), (saved, failed));
+        Assert.Equal(new[] { "x.png", "s_0.png", "s_1.png", "s_2.png" },
+            Enumerable.Range(0, 4).Select(i => File.ReadAllText(Path.Combine(_dir, $"s_{i}.png"))));
+    }
+
+    [Fact]
     public void SaveAllCountsAFrameThatCannotBeCopied()
     {
         var (frames, _) = FramePlay.Build(new[] { MakeFile("f1.png"), Path.Combine(_dir, "f2.png") });
