@@ -20,13 +20,14 @@ public sealed unsafe class LameMP3FileWriter : IDisposable
         _out = outStream;
         _channels = format.Channels;
         _gf = ((delegate* unmanaged[Cdecl]<IntPtr>)Fn("lame_init"))();
+        int Set(string name, int value) => ((delegate* unmanaged[Cdecl]<IntPtr, int, int>)Fn(name))(_gf, value);
         // Each setter returns a negative code when LAME refuses the value (more than 2 channels, for one).
-        int rc = Math.Min(
-            Math.Min(((delegate* unmanaged[Cdecl]<IntPtr, int, int>)Fn("lame_set_num_channels"))(_gf, format.Channels),
-                ((delegate* unmanaged[Cdecl]<IntPtr, int, int>)Fn("lame_set_in_samplerate"))(_gf, format.SampleRate)),
-            Math.Min(((delegate* unmanaged[Cdecl]<IntPtr, int, int>)Fn("lame_set_brate"))(_gf, bitRate),
-                // No Xing/Info frame: it would need rewriting at the stream's start after the last frame.
-                ((delegate* unmanaged[Cdecl]<IntPtr, int, int>)Fn("lame_set_bWriteVbrTag"))(_gf, 0)));
+        // No Xing/Info frame: it would need rewriting at the stream's start after the last frame.
+        int rc = new[]
+        {
+            Set("lame_set_num_channels", format.Channels), Set("lame_set_in_samplerate", format.SampleRate),
+            Set("lame_set_brate", bitRate), Set("lame_set_bWriteVbrTag", 0),
+        }.Min();
         if (rc >= 0) rc = ((delegate* unmanaged[Cdecl]<IntPtr, int>)Fn("lame_init_params"))(_gf);
         if (rc < 0)
         {
