@@ -91,6 +91,8 @@ public sealed class AudioPlayer : IDisposable
     private void OnStopped(object? sender, StoppedEventArgs e)
     {
         // PlaybackFinished fires only when the stop was not requested by Pause or Stop.
+        // Stop events from an earlier, already replaced output are ignored.
+        if (!ReferenceEquals(sender, _out)) return;
         var notify = !_stoppedByUser;
         IsPlaying = false;
         if (notify)
