@@ -346,8 +346,8 @@ public static class ImageEditorCore
     public static void ApplyResize(EditObject o, string mode, Point startLocal, Point mouse,
         double origX, double origY, double origW, double origH, int boardW, int boardH)
     {
-        var cx = o.CenterX;
-        var cy = o.CenterY;
+        var cx = origX + origW / 2;
+        var cy = origY + origH / 2;
         // The mouse is turned into the object's unrotated frame so the drag is measured along the
         // object's own axes.
         var ar = -o.Angle * Math.PI / 180;
@@ -377,14 +377,14 @@ public static class ImageEditorCore
         o.W = nw;
         o.H = nh;
         if (!o.IsImage) o.FontSize = o.H / TextHeightFactor;
-        double ox = 0, oy = 0;
-        // A west or north drag moves the origin by the size change, turned back by the angle so
+        double ox = changeW / 2, oy = changeH / 2;
+        // The centre moves by half the size change toward the dragged side, turned by the angle so
         // the opposite edge stays in place.
-        if (mode.Contains("w")) ox = -changeW;
-        if (mode.Contains("n")) oy = -changeH;
+        if (mode.Contains("w")) ox = -changeW / 2;
+        if (mode.Contains("n")) oy = -changeH / 2;
         var ang = o.Angle * Math.PI / 180;
-        o.X = origX + (ox * Math.Cos(ang) - oy * Math.Sin(ang));
-        o.Y = origY + (ox * Math.Sin(ang) + oy * Math.Cos(ang));
+        o.X = origX + origW / 2 + (ox * Math.Cos(ang) - oy * Math.Sin(ang)) - nw / 2;
+        o.Y = origY + origH / 2 + (ox * Math.Sin(ang) + oy * Math.Cos(ang)) - nh / 2;
     }
 
     public static void ApplyRotate(EditObject o, Point mouse)
