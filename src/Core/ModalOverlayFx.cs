@@ -16,7 +16,7 @@ namespace JallaVo.Core {
 
     /// <summary>
     /// Every Show and Hide bumps this counter; a pending hide timer compares its captured value and
-    /// does nothing if another Show or Hide came after it.
+    /// does nothing if its own layer was shown again after it.
     /// </summary>
     private static int _generation;
     private static readonly State St = new();
@@ -93,12 +93,12 @@ namespace JallaVo.Core {
       // the children are removed.
       timer.Tick += (_, _) => {
         timer.Stop();
-        // A Show after this Hide changed the generation, so the newly shown content is left in
-        // place.
-        if (gen != _generation) return;
+        // A Show of this same layer after this Hide changed the generation, so the newly shown
+        // content is left in place.
+        if (gen != _generation && st.Layer == layer) return;
         layer.Children.Clear();
         layer.Visibility = Visibility.Collapsed;
-        st.Hiding = false;
+        if (st.Layer == layer) st.Hiding = false;
       };
       timer.Start();
     }
