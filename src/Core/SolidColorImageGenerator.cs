@@ -61,10 +61,12 @@ public static class SolidColorImageGenerator
             // 0.5 or a percentage such as 50%.
             var m = System.Text.RegularExpressions.Regex.Match(s, @"rgba?\(\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)\s*(?:,\s*([\d.]+%?)\s*)?\)");
             if (!m.Success) return false;
-            int r = int.Parse(m.Groups[1].Value), g = int.Parse(m.Groups[2].Value), b = int.Parse(m.Groups[3].Value);
+            if (!int.TryParse(m.Groups[1].Value, out int r) || !int.TryParse(m.Groups[2].Value, out int g) || !int.TryParse(m.Groups[3].Value, out int b)) return false;
             // A missing alpha means opaque, and "50%" becomes 0.5; any larger value is clamped to
             // 1 below.
-            double a = m.Groups[4].Value.Length == 0 ? 1 : m.Groups[4].Value.EndsWith("%") ? double.Parse(m.Groups[4].Value.TrimEnd('%')) / 100.0 : double.Parse(m.Groups[4].Value);
+            double a = 1;
+            if (m.Groups[4].Value.Length > 0 && !double.TryParse(m.Groups[4].Value.TrimEnd('%'), out a)) return false;
+            if (m.Groups[4].Value.EndsWith("%")) a /= 100.0;
             // Out-of-range channels are clamped rather than rejected, so rgb(300,0,0) yields red
             // 255.
             color = System.Windows.Media.Color.FromArgb((byte)Math.Round(Clamp01(a) * 255), (byte)Clamp255(r), (byte)Clamp255(g), (byte)Clamp255(b));
