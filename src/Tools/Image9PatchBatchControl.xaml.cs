@@ -280,8 +280,10 @@ namespace JallaVo.Tools
             if (_items.Count == before) return;
 
             // Sorting happens after adding, so _baseIndex is reset only when the list was empty
-            // before. Otherwise the same index may now point at a different image.
+            // before. Otherwise it is moved to the base image's new position.
+            var baseItem = before > 0 ? _items[_baseIndex] : null;
             _items.Sort((a, b) => NaturalCompare(a.Name, b.Name));
+            if (baseItem != null) _baseIndex = _items.IndexOf(baseItem);
 
             if (before == 0 && _items.Count > 0)
             {
