@@ -394,7 +394,7 @@ public partial class Image9PatchCopyControl : UserControl, IThemeAwarePage
             {
                 var path = ExportTarget.SinglePath(_targets[0].Path, "9patch_copy", ".zip", "保存压缩包", "ZIP 压缩包|*.zip");
                 if (path == null) return;
-                using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+                using var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create);
                 foreach (var t in _targets)
                 {
                     // Each target is built and encoded separately, so only one result bitmap is
