@@ -320,12 +320,18 @@ namespace JallaVo.Tools
         private BitmapSource GetPreview(string path)
         {
             BitmapSource cached;
-            if (_previewCache.TryGetValue(path, out cached)) return cached;
+            lock (_previewCache)
+            {
+                if (_previewCache.TryGetValue(path, out cached)) return cached;
+            }
             var bmp = LoadPreview(path);
             // The cache is capped at 24 entries and is emptied all at once rather than evicting
             // one entry at a time. Keys compare case-insensitively, like the file list.
-            if (_previewCache.Count >= 24) _previewCache.Clear();
-            _previewCache[path] = bmp;
+            lock (_previewCache)
+            {
+                if (_previewCache.Count >= 24) _previewCache.Clear();
+                _previewCache[path] = bmp;
+            }
             return bmp;
         }
 
@@ -679,7 +685,7 @@ namespace JallaVo.Tools
         public void ResetPage()
         {
             _vm.Files.Clear();
-            _previewCache.Clear();
+            lock (_previewCache) _previewCache.Clear();
             _result = null;
             _histogram = null;
             CircleToggle.IsChecked = false;
