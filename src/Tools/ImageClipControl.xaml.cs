@@ -217,6 +217,9 @@ namespace JallaVo.Tools
             SelectionLayer.Visibility = Visibility.Visible;
 
             // 新基准：选区重置
+            _steps.Clear();
+            SaveBtn.IsEnabled = false;
+            SaveBtn.Opacity = 0.5;
             _rx = 0; _ry = 0; _rw = 1; _rh = 1;
             // Order matters: RecomputeLayout multiplies _fitW/_fitH by _zoom, so the fit for the
             // new image must be known first.
