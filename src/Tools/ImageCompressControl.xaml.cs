@@ -260,7 +260,7 @@ namespace JallaVo.Tools
                 _sw.Restart();
                 StartEta();
                 var options = new ParallelOptions { MaxDegreeOfParallelism = _par };
-                await Parallel.ForEachAsync(_items, options, async (it, _) =>
+                await Parallel.ForEachAsync(_items.ToList(), options, async (it, _) =>
                 {
                     int seq = Interlocked.Increment(ref started);
                     // The loop body runs on thread-pool threads, so every change to a bound item
