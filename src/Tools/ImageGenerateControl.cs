@@ -437,7 +437,8 @@ namespace JallaVo.Tools
                 target = dlg.FileName;
             }
 
-            File.WriteAllBytes(target, result.PngBytes);
+            try { File.WriteAllBytes(target, result.PngBytes); }
+            catch (Exception ex) { MessageBox.Show("保存失败：" + ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
 
         private void OnCopyImage(object sender, RoutedEventArgs e)
@@ -477,6 +478,9 @@ namespace JallaVo.Tools
 
         private void Flash(Button btn, string text)
         {
+            // A flash still showing is ended first, so its button gets its label back.
+            if (_flashing != null && _flashRestore != null)
+                _flashing.Content = new TextBlock { Text = _flashRestore };
             // The button's current text is kept so the tick can put it back.
             _flashRestore = btn.Content is TextBlock tb ? tb.Text : btn.Content?.ToString();
             btn.Content = new TextBlock { Text = text };
