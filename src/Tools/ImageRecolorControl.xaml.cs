@@ -398,7 +398,7 @@ public partial class ImageRecolorControl
             SaveBtn.IsEnabled = true;
             SaveAllBtn.IsEnabled = _files.Count > 0;
         }
-        catch (Exception ex) { StatusText.Text = "改色失败：" + ex.Message; }
+        catch (Exception ex) { PreviewImage.Source = null; _activePng = null; StatusText.Text = "改色失败：" + ex.Message; }
     }
 
     private static string ModeName(RecolorMode m) => m switch
