@@ -216,11 +216,13 @@ public partial class VideoCompressControl : UserControl
 
         _sw.Restart();
         _doneMediaSec = 0; _doneWallSec = 0;
+        foreach (var x in _items) x.OutputPath = null;
         StartEta();
 
         // Zip pairs each job with the target built for it above in the same order. Because of this
-        // the list must not change during a run, which OnRemoveOne enforces through _running.
-        foreach (var (it, outPath) in _items.Zip(targets))
+        // the list must not change during a run, which OnRemoveOne enforces through _running. The
+        // pairs are copied first, so files added during a run wait for the next one.
+        foreach (var (it, outPath) in _items.Zip(targets).ToList())
         {
             if (_cts.IsCancellationRequested) break;
             it.Percent = 0; it.RatioText = ""; it.DetailText = ""; it.Status = "压缩中…";
