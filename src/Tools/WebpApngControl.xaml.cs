@@ -283,9 +283,8 @@ namespace JallaVo.Tools
                     int si = i, sj = j;
                     while (i < a.Length && char.IsDigit(a[i])) i++;
                     while (j < b.Length && char.IsDigit(b[j])) j++;
-                    long na = long.Parse(a.Substring(si, i - si));
-                    long nb = long.Parse(b.Substring(sj, j - sj));
-                    if (na != nb) return na.CompareTo(nb);
+                    int cmp = CompareDigitRuns(a, si, i, b, sj, j);
+                    if (cmp != 0) return cmp;
                     continue;
                 }
                 // Other characters compare case-insensitively.
@@ -296,6 +295,19 @@ namespace JallaVo.Tools
             // When one name is a prefix of the other, the one with fewer remaining characters
             // sorts first.
             return (a.Length - i).CompareTo(b.Length - j);
+        }
+
+        private static int CompareDigitRuns(string a, int si, int ei, string b, int sj, int ej)
+        {
+            while (si < ei && char.GetNumericValue(a[si]) == 0) si++;
+            while (sj < ej && char.GetNumericValue(b[sj]) == 0) sj++;
+            if (ei - si != ej - sj) return (ei - si).CompareTo(ej - sj);
+            for (; si < ei; si++, sj++)
+            {
+                int c = char.GetNumericValue(a[si]).CompareTo(char.GetNumericValue(b[sj]));
+                if (c != 0) return c;
+            }
+            return 0;
         }
 
         // ── 生成 ───────────────────────────────
