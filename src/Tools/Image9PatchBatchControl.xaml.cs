@@ -1172,7 +1172,7 @@ namespace JallaVo.Tools
                     if (zipPath == null) return;
                     // The archive is created fresh. An error midway leaves whatever entries were
                     // written before it, and the message box reports the failure.
-                    using var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create);
+                    using var archive = new ZipArchive(File.Create(zipPath), ZipArchiveMode.Create);
                     foreach (var it in _items)
                     {
                         var bmp = BuildNinePatch(it.Image, _st, _exportScale);
@@ -1204,7 +1204,7 @@ namespace JallaVo.Tools
                 {
                     string zipPath = ExportTarget.SinglePath(_items[0].Path, "9patch_padded", ".zip", "保存加边距压缩包", "ZIP 压缩包|*.zip");
                     if (zipPath == null) return;
-                    using var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create);
+                    using var archive = new ZipArchive(File.Create(zipPath), ZipArchiveMode.Create);
                     foreach (var it in _items)
                     {
                         var bmp = BuildNinePatch(it.Image, _st, _exportScale, cfg);
