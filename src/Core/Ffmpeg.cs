@@ -81,7 +81,7 @@ internal static class Ffmpeg
     }
 
     /// <summary>从 -progress 输出的一行里读 out_time_us（或同为微秒的 out_time_ms），换算成秒；别的行为 null。</summary>
-    public static double? ParseProgressUs(string line)
+    public static double? ParseProgressSeconds(string line)
     {
         int eq = line.IndexOf('=');
         if (eq < 0) return null;

@@ -34,9 +34,9 @@ internal static class VideoClip
         {
             // A zero-length clip reports no progress, which avoids dividing by zero.
             if (progress == null || total <= 0) return;
-            var us = Ffmpeg.ParseProgressUs(line);
+            var seconds = Ffmpeg.ParseProgressSeconds(line);
             // Progress is clamped to 0..1 so overshoot in the encoder output never exceeds 100%.
-            if (us != null) progress(Math.Clamp(us.Value / total, 0, 1));
+            if (seconds != null) progress(Math.Clamp(seconds.Value / total, 0, 1));
         });
         // Cancellation is checked first so a cancelled run is reported as cancelled, not as a
         // failure.

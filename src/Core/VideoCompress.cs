@@ -88,12 +88,12 @@ internal static class VideoCompress
                     return;
                 }
 
-                var us = Ffmpeg.ParseProgressUs(line);
-                if (us != null)
+                var seconds = Ffmpeg.ParseProgressSeconds(line);
+                if (seconds != null)
                 {
-                    // Progress is microseconds over seconds, clamped because the last reports can
+                    // Progress is seconds over total seconds, clamped because the last reports can
                     // exceed the probed duration; e.g. 30 s into a 60 s file reports 0.5.
-                    progress.Report(Math.Clamp(us.Value / total, 0, 1));
+                    progress.Report(Math.Clamp(seconds.Value / total, 0, 1));
                 }
             });
 

@@ -74,12 +74,12 @@ internal static class VideoWider
                         return;
                     }
 
-                    var us = Ffmpeg.ParseProgressUs(line);
-                    if (us != null)
+                    var seconds = Ffmpeg.ParseProgressSeconds(line);
+                    if (seconds != null)
                     {
-                        // Microseconds over seconds, clamped to 0..1; e.g. 15 s into a 20 s result
+                        // Seconds over total seconds, clamped to 0..1; e.g. 15 s into a 20 s result
                         // reports 0.75.
-                        progress(Math.Clamp(us.Value / plan.NewDuration, 0, 1));
+                        progress(Math.Clamp(seconds.Value / plan.NewDuration, 0, 1));
                     }
                 });
 

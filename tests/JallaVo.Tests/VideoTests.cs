@@ -255,6 +255,6 @@ public class VideoTests : IClassFixture<VideoFixture>, IDisposable
     [InlineData("out_time_us=N/A", null)]
     public void ParseProgressReadsMicroseconds(string line, double? seconds)
     {
-        Assert.Equal(seconds, Ffmpeg.ParseProgressUs(line));
+        Assert.Equal(seconds, Ffmpeg.ParseProgressSeconds(line));
     }
 }
