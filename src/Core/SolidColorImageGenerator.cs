@@ -48,8 +48,8 @@ public static class SolidColorImageGenerator
             }
             if (hex.Length == 8 && int.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out int rgba))
             {
-                byte a = (byte)((rgba >> 24) & 0xFF), r = (byte)((rgba >> 16) & 0xFF), g = (byte)((rgba >> 8) & 0xFF), b = (byte)(rgba & 0xFF);
-                color = System.Windows.Media.Color.FromArgb(b, a, r, g);
+                byte r = (byte)((rgba >> 24) & 0xFF), g = (byte)((rgba >> 16) & 0xFF), b = (byte)((rgba >> 8) & 0xFF), a = (byte)(rgba & 0xFF);
+                color = System.Windows.Media.Color.FromArgb(a, r, g, b);
                 return true;
             }
             return false;
