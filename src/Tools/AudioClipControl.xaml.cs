@@ -626,13 +626,13 @@ public partial class AudioClipControl : UserControl
         BtnExport.Content = "导出 " + f.Label;
     }
 
-    private (AudioExportFormat Format, string Ext, string Label, string Ext2, bool Bitrate) CurrentFormat()
+    private (AudioExportFormat Format, string Key, string Label, string Ext, bool Bitrate) CurrentFormat()
     {
         // With no valid selection, "wav" is looked up; a tag not found in ExportFormats falls back
         // to the first entry.
         var tag = (ExportFormat.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "wav";
         foreach (var f in AudioEngine.ExportFormats)
-            if (f.Ext == tag) return f;
+            if (f.Key == tag) return f;
         return AudioEngine.ExportFormats[0];
     }
 
@@ -648,8 +648,8 @@ public partial class AudioClipControl : UserControl
                 int.TryParse(bi.Tag?.ToString(), out var b)) bitrate = b;
 
             var bytes = AudioEngine.Encode(_buffer, f.Format, bitrate);
-            string defExt = "." + f.Ext2;
-            string filter = f.Label + " 音频|*." + f.Ext2 + "|所有文件|*.*";
+            string defExt = "." + f.Ext;
+            string filter = f.Label + " 音频|*." + f.Ext + "|所有文件|*.*";
             var path = ExportTarget.SinglePath(_sourcePath, _baseName + defExt, defExt, "保存音频", filter);
             if (path == null) return;
             File.WriteAllBytes(path, bytes);
