@@ -114,7 +114,7 @@ internal static class ImageCutout
     /// Same cutout with background mode 0 passed, returning the raw BGRA buffer without PNG or
     /// preview.
     /// </summary>
-    public static (byte[] Bgra, int Width, int Height, double KeptPercent) ComposeRgba(SKBitmap src, Options opt,
+    public static (byte[] Bgra, int Width, int Height, double KeptPercent) ComposeBgra(SKBitmap src, Options opt,
         IReadOnlyList<(int X, int Y)>? seeds = null)
     {
         var t = new Options

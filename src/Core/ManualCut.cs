@@ -126,7 +126,7 @@ internal static class ManualCut
     }
 
     /// <summary>Composite to raw BGRA bytes without encoding.</summary>
-    public static (byte[] Bgra, int Width, int Height, double KeptPercent) ComposeRgba(
+    public static (byte[] Bgra, int Width, int Height, double KeptPercent) ComposeBgra(
         SKBitmap src, Options opt, IReadOnlyList<(float X, float Y)>? points = null, int maxSide = 0)
     {
         var (bgra, outW, outH, kept) = ComputeCut(src, opt, points, maxSide);

@@ -584,21 +584,21 @@ public partial class ImageCutoutControl : UserControl
         if (_src == null || _result == null) return;
 
         // 背景用现在选的
-        (byte[] rgba, int w, int h, double maxDiff) face;
+        (byte[] bgra, int w, int h, double keptPercent) face;
         // The cut is recomputed with the current options, so a backdrop changed after the preview
         // is applied here.
-        try { face = ImageCutout.ComposeRgba(_src, ReadOptions(), _mode == ImageCutout.CutMode.Click ? _seeds : null); }
+        try { face = ImageCutout.ComposeBgra(_src, ReadOptions(), _mode == ImageCutout.CutMode.Click ? _seeds : null); }
         catch (InvalidOperationException) { throw; }
         catch (Exception ex) { StatusText.Text = "抠图失败：" + ex.Message; return; }
 
         // The same byte buffer backs both views: it is copied into a Bgra8888 SKBitmap and wrapped
         // as WPF Bgra32. Its length must be w*h*4.
         var out0 = new SKBitmap(new SKImageInfo(face.w, face.h, SKColorType.Bgra8888, SKAlphaType.Unpremul));
-        Marshal.Copy(face.rgba, 0, out0.GetPixels(), face.rgba.Length);
+        Marshal.Copy(face.bgra, 0, out0.GetPixels(), face.bgra.Length);
 
         // The stride is w*4 bytes per row at 32 bits per pixel. Freeze makes the source immutable
         // before it is stored in history.
-        var wpf = BitmapSource.Create(face.w, face.h, 96, 96, PixelFormats.Bgra32, null, face.rgba, face.w * 4);
+        var wpf = BitmapSource.Create(face.w, face.h, 96, 96, PixelFormats.Bgra32, null, face.bgra, face.w * 4);
         wpf.Freeze();
 
         // 把当前原图压给撤回栈

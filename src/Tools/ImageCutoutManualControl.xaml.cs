@@ -751,7 +751,7 @@ public partial class ImageCutoutManualControl : UserControl
             // Passing a side of 0 asks for full-size output, so the new source keeps the original
             // pixel dimensions. The transparent background keeps the removed area cut away instead
             // of filled with a colour.
-            composed = ManualCut.ComposeRgba(_src, CutOptionsTransparent(), OpenPoints(), 0);
+            composed = ManualCut.ComposeBgra(_src, CutOptionsTransparent(), OpenPoints(), 0);
         }
         catch (InvalidOperationException) { throw; }
         catch (Exception ex)

@@ -69,7 +69,7 @@ public class CutEditTests : IDisposable
         src.SetPixel(2, 2, SKColors.Black); // a 1-pixel speck, below the minimum area
         var opt = new ImageCutout.Options { Mode = ImageCutout.CutMode.Auto, MinArea = 20, Dilate = false };
 
-        var (bgra, w, h, kept) = ImageCutout.ComposeRgba(src, opt);
+        var (bgra, w, h, kept) = ImageCutout.ComposeBgra(src, opt);
 
         Assert.Equal((40, 30), (w, h));
         Assert.Equal(0, Px(bgra, w, 0, 0).A);
@@ -84,7 +84,7 @@ public class CutEditTests : IDisposable
         using var src = WhiteWithSquare(40, 30, 10, 10, 30, 20);
         var opt = new ImageCutout.Options { Mode = ImageCutout.CutMode.Auto, MinArea = 0, Dilate = true };
 
-        var (bgra, w, _, kept) = ImageCutout.ComposeRgba(src, opt);
+        var (bgra, w, _, kept) = ImageCutout.ComposeBgra(src, opt);
 
         Assert.Equal(255, Px(bgra, w, 9, 9).A);
         Assert.Equal(0, Px(bgra, w, 8, 9).A);
@@ -98,7 +98,7 @@ public class CutEditTests : IDisposable
         src.SetPixel(39, 29, new SKColor(100, 150, 100)); // within tolerance 20 of the seed colour
         var opt = new ImageCutout.Options { Mode = ImageCutout.CutMode.Click, Tolerance = 20 };
 
-        var (bgra, w, _, kept) = ImageCutout.ComposeRgba(src, opt, [(0, 0), (500, 500)]);
+        var (bgra, w, _, kept) = ImageCutout.ComposeBgra(src, opt, [(0, 0), (500, 500)]);
 
         Assert.Equal(0, Px(bgra, w, 0, 0).A);
         Assert.Equal(0, Px(bgra, w, 39, 29).A);
@@ -117,8 +117,8 @@ public class CutEditTests : IDisposable
         using (var data = grey.Encode(SKEncodedImageFormat.Jpeg, 100)) File.WriteAllBytes(path, data.ToArray());
         using var src = SKBitmap.Decode(path);
 
-        var (bgra, w, h, _) = ImageCutout.ComposeRgba(src, new ImageCutout.Options { Dilate = false });
-        var (cut, _, _, _) = ManualCut.ComposeRgba(src, new ManualCut.Options { Mode = ManualCut.CutMode.Color });
+        var (bgra, w, h, _) = ImageCutout.ComposeBgra(src, new ImageCutout.Options { Dilate = false });
+        var (cut, _, _, _) = ManualCut.ComposeBgra(src, new ManualCut.Options { Mode = ManualCut.CutMode.Color });
 
         Assert.Equal(40 * 30 * 4, bgra.Length);
         Assert.Equal(0, Px(bgra, w, 0, 0).A);
@@ -138,8 +138,8 @@ public class CutEditTests : IDisposable
         using (var data = src.Encode(SKEncodedImageFormat.Png, 100)) File.WriteAllBytes(path, data.ToArray());
         using var half = SKBitmap.Decode(path);
 
-        var (auto, w, _, _) = ImageCutout.ComposeRgba(half, new ImageCutout.Options { Dilate = false });
-        var (keyed, _, _, kept) = ManualCut.ComposeRgba(half,
+        var (auto, w, _, _) = ImageCutout.ComposeBgra(half, new ImageCutout.Options { Dilate = false });
+        var (keyed, _, _, kept) = ManualCut.ComposeBgra(half,
             new ManualCut.Options { Mode = ManualCut.CutMode.Color, Color = "#c86432", Tolerance = 10 });
 
         var (b, g, r, a) = Px(auto, w, 20, 15);
@@ -155,7 +155,7 @@ public class CutEditTests : IDisposable
         using var path = ManualCut.BuildPath(pts, true);
         using var src = WhiteWithSquare(40, 30, 0, 0, 40, 30);
 
-        var (bgra, w, h, kept) = ManualCut.ComposeRgba(src, new ManualCut.Options { Mode = ManualCut.CutMode.Select }, pts);
+        var (bgra, w, h, kept) = ManualCut.ComposeBgra(src, new ManualCut.Options { Mode = ManualCut.CutMode.Select }, pts);
 
         // The repeated point is dropped: move, two quads (control + end each) and a line make 6 points.
         Assert.Equal(6, path.PointCount);
@@ -176,7 +176,7 @@ public class CutEditTests : IDisposable
         src.SetPixel(0, 0, new SKColor(235, 235, 235));
         var opt = new ManualCut.Options { Mode = ManualCut.CutMode.Color, Color = "#ffffff", Tolerance = 30 };
 
-        var (bgra, w, _, kept) = ManualCut.ComposeRgba(src, opt);
+        var (bgra, w, _, kept) = ManualCut.ComposeBgra(src, opt);
 
         Assert.Equal(0, Px(bgra, w, 0, 0).A);
         Assert.Equal(0, Px(bgra, w, 39, 29).A);
