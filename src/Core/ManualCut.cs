@@ -25,16 +25,16 @@ internal static class ManualCut
         {
             switch (cmd.Type)
             {
-                case 0:
+                case RustApi.McMove:
                     path.MoveTo(cmd.X1, cmd.Y1);
                     break;
-                case 1:
+                case RustApi.McLine:
                     path.LineTo(cmd.X1, cmd.Y1);
                     break;
-                case 2:
+                case RustApi.McQuad:
                     path.QuadTo(cmd.X1, cmd.Y1, cmd.X2, cmd.Y2);
                     break;
-                case 3:
+                case RustApi.McClose:
                     path.Close();
                     break;
             }
