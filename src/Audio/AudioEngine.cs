@@ -59,10 +59,10 @@ public static class AudioEngine
     {
         var ch = buf.ChannelCount;
         var frames = buf.SampleCount;
-        var rust = new float[frames * ch];
+        var interleaved = new float[frames * ch];
         for (var f = 0; f < frames; f++)
-            for (var c = 0; c < ch; c++) rust[f * ch + c] = buf.Channels[c][f];
-        return rust;
+            for (var c = 0; c < ch; c++) interleaved[f * ch + c] = buf.Channels[c][f];
+        return interleaved;
     }
 
     internal static AudioBuffer FromInterleaved(float[] data, int channels, int sampleRate)
@@ -105,11 +105,11 @@ public static class AudioEngine
         mins = new float[columnCount];
         maxs = new float[columnCount];
         if (buf.ChannelCount == 0 || columnCount <= 0) return;
-        var rust = Interleave(buf);
-        if (RustApi.Peaks(rust, buf.SampleCount, buf.ChannelCount, columnCount, buf.SampleRate, viewStartSec, viewSeconds) is not { } hp)
+        var interleaved = Interleave(buf);
+        if (RustApi.Peaks(interleaved, buf.SampleCount, buf.ChannelCount, columnCount, buf.SampleRate, viewStartSec, viewSeconds) is not { } peaks)
             throw RustApi.CoreMissing("au_peaks");
-        mins = hp.Item1;
-        maxs = hp.Item2;
+        mins = peaks.mins;
+        maxs = peaks.maxs;
     }
 
     // ------------------------------------------------------------- 编码
