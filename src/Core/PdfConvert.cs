@@ -37,29 +37,29 @@ namespace JallaVo.Core {
 
     /// <summary>由 RustApi 决定图片顺序（跳过不存在的文件），附带缩略图。</summary>
     public static List<ImageEntry> OrderImages(IEnumerable<string> paths) {
-      var paths0 = new List<(string Path, string Name, long Size)>();
+      var existing = new List<(string Path, string Name, long Size)>();
       foreach (var p in paths) {
         var fi = new FileInfo(p);
-        if (fi.Exists) paths0.Add((p, fi.Name, fi.Length));
+        if (fi.Exists) existing.Add((p, fi.Name, fi.Length));
       }
-      if (paths0.Count == 0) return new List<ImageEntry>();
+      if (existing.Count == 0) return new List<ImageEntry>();
 
-      // The returned indices point into paths0 after missing files are dropped, not into the
+      // The returned indices point into existing after missing files are dropped, not into the
       // original paths.
-      int[] order = RustApi.OrderPdfImages(paths0.Select(r => (r.Name, r.Size)).ToList());
-      var entry = new List<ImageEntry>(order.Length);
+      int[] order = RustApi.OrderPdfImages(existing.Select(r => (r.Name, r.Size)).ToList());
+      var entries = new List<ImageEntry>(order.Length);
       foreach (int i in order) {
         // Out-of-range indices are skipped instead of throwing.
-        if (i < 0 || i >= paths0.Count) continue;
-        var item = paths0[i];
-        entry.Add(new ImageEntry {
+        if (i < 0 || i >= existing.Count) continue;
+        var item = existing[i];
+        entries.Add(new ImageEntry {
           Path = item.Path,
           Name = item.Name,
           Size = item.Size,
           Thumb = FramePlay.LoadScaled(item.Path, 160)
         });
       }
-      return entry;
+      return entries;
     }
 
     // ===== 图片合成 PDF =============================================================
@@ -92,7 +92,7 @@ namespace JallaVo.Core {
 
           // The image always fills the full page width and starts at the top; its height comes
           // from the aspect ratio, so a tall image can run past the page bottom.
-          float imgH = (float)RustApi.PdfPageHeightMm(w, h, PageWidthMm) * PtPerMm;
+          float imgH = RustApi.PdfPageHeightMm(w, h, PageWidthMm) * PtPerMm;
           if (imgH <= 0) throw new InvalidOperationException("图片尺寸非法");
 
           var page = doc.BeginPage(pageW, pageH);
