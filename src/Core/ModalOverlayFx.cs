@@ -104,13 +104,12 @@ namespace JallaVo.Core {
     }
 
     private static Border NewScrim() {
-      var b = new Border {
+      return new Border {
         Background = new SolidColorBrush(Color.FromArgb(110, 0, 0, 0)),
         Opacity = 0,
         IsHitTestVisible = false, // 不拦截点击
         Tag = ScrimTag
       };
-      return b;
     }
   }
 }
