@@ -351,10 +351,10 @@ public static class ImageEditorCore
         // The mouse is turned into the object's unrotated frame so the drag is measured along the
         // object's own axes.
         var ar = -o.Angle * Math.PI / 180;
-        var ccs = Math.Cos(ar);
-        var ssn = Math.Sin(ar);
-        var ml = ccs * (mouse.X - cx) - ssn * (mouse.Y - cy);
-        var mt = ssn * (mouse.X - cx) + ccs * (mouse.Y - cy);
+        var cos = Math.Cos(ar);
+        var sin = Math.Sin(ar);
+        var ml = cos * (mouse.X - cx) - sin * (mouse.Y - cy);
+        var mt = sin * (mouse.X - cx) + cos * (mouse.Y - cy);
         var dx = ml - startLocal.X;
         var dy = mt - startLocal.Y;
         var nw = origW;
