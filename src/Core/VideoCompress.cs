@@ -8,7 +8,7 @@ namespace JallaVo.Core;
 /// </summary>
 internal static class VideoCompress
 {
-    /// <summary>tcode: 1=720P,2=1080P,3=480P；其他=原尺寸</summary>
+    /// <summary>resolution: 1=720P,2=1080P,3=480P；其他=原尺寸</summary>
     public static string ScaleFor(int resolution) => resolution switch
     {
         1 => "scale=-2:720,setsar=1",

@@ -176,8 +176,8 @@ internal static class Watermark
 
         var fill = NumIcon.ParseColor(opt.TextColor) ?? SKColors.White;
         var stroke = NumIcon.ParseColor(opt.StrokeColor) ?? SKColors.Black;
-        // Core opacity is 0..1 and is mapped to an 8-bit alpha; e.g. 0.5 becomes 128 (rounded from
-        // 127.5, away from even by banker's rounding gives 128).
+        // Core opacity is 0..1 and is mapped to an 8-bit alpha; e.g. 0.5 becomes 128 (127.5 rounds
+        // to the even neighbour under banker's rounding).
         var alpha = (byte)Math.Clamp(Math.Round(opacity * 255), 0, 255);
 
         using var surface = new SKBitmap(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Unpremul));
