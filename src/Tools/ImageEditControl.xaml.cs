@@ -28,7 +28,7 @@ public partial class ImageEditControl : UserControl, IThemeAwarePage
     /// return early until then.
     /// </summary>
     private bool _uiReady;
-    private int _boardW = 800, _boardH = 600;
+    private int _boardW = DefaultBoardW, _boardH = DefaultBoardH;
     private double _scale = 1;
 
     private BitmapSource _board;       // 当前画板位图
@@ -124,8 +124,8 @@ public partial class ImageEditControl : UserControl, IThemeAwarePage
         BoardSizeText.Text = $"{_boardW} × {_boardH}";
         // The size comes from the shorter side: 0.055 of it, clamped to 12..300. For example, an
         // 800 × 600 board gives 600 × 0.055 = 33.
-        var longSide = Math.Min(_boardW, _boardH);
-        TextSize.Text = ((int)Math.Round(Math.Clamp(longSide * 0.055, 12, 300))).ToString();
+        var shortSide = Math.Min(_boardW, _boardH);
+        TextSize.Text = ((int)Math.Round(Math.Clamp(shortSide * 0.055, 12, 300))).ToString();
 
         // 工具区的只读信息条：删除按钮 + 当前画板状态（图片名称 / 空白画板尺寸）
         BoardInfoRow.Visibility = Visibility.Visible;
