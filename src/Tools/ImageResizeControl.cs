@@ -307,11 +307,11 @@ public partial class ImageResizeControl : UserControl
         // Background alpha is the inverse of the slider. Opacity 0 gives 255 (fully opaque) and
         // 100 gives 0. For example, 50 gives Math.Round(127.5), which is 128. Fill mode always
         // passes 0, so the canvas around a stretched image stays transparent.
-        byte background = (_custom && opacity < 100) ? (byte)Math.Round(255 * (100 - opacity) / 100.0) : (byte)0;
+        byte bgAlpha = (_custom && opacity < 100) ? (byte)Math.Round(255 * (100 - opacity) / 100.0) : (byte)0;
         // Outside custom mode the whole source is stretched over the full canvas from the origin,
         // whatever the image boxes hold.
-        int srcX = _custom ? imageX : 0, srcY = _custom ? imageY : 0;
-        int srcW = _custom ? imageW : canvasW, srcH = _custom ? imageH : canvasH;
+        int dstX = _custom ? imageX : 0, dstY = _custom ? imageY : 0;
+        int dstW = _custom ? imageW : canvasW, dstH = _custom ? imageH : canvasH;
 
         // Earlier results are discarded before composing so that the previews always match the
         // current settings.
@@ -320,8 +320,8 @@ public partial class ImageResizeControl : UserControl
         {
             var pbgra = RustApi.Compose(
                 src.Pixel.Bgra, src.Width, src.Height,
-                canvasW, canvasH, srcX, srcY, srcW, srcH,
-                color.R, color.G, color.B, background);
+                canvasW, canvasH, dstX, dstY, dstW, dstH,
+                color.R, color.G, color.B, bgAlpha);
             // A null result means the native core could not run. Processing stops at that image,
             // and results already added are kept.
             if (pbgra == null)
