@@ -302,13 +302,13 @@ public partial class VideoCompressControl : UserControl
     {
         if (!_running) return;
 
-        var itemElapsed = _sw.Elapsed.TotalSeconds;       // 全程真实耗时
+        var totalElapsed = _sw.Elapsed.TotalSeconds;      // 全程真实耗时
         var itemSpan    = _itemSw.Elapsed.TotalSeconds;
         var p           = _itemP;
 
         if (p < 0.02)                                     // 进度不足 2% 时不亮倒计时
         {
-            EtaText.Text = "已用 " + Core.EtaModel.Clock(itemElapsed) + " · 正在估算剩余时间…";
+            EtaText.Text = "已用 " + Core.EtaModel.Clock(totalElapsed) + " · 正在估算剩余时间…";
             UpdateBar(0);
             return;
         }
@@ -348,7 +348,7 @@ public partial class VideoCompressControl : UserControl
         // is 1-based.
         int idx = _items.IndexOf(_current!) + 1;
         var batchInfo = _items.Count > 1 ? $"（{idx}/{_items.Count}）" : "";
-        EtaText.Text = $"已用 {Core.EtaModel.Clock(itemElapsed)} · 大约还要 {Core.EtaModel.Human(_smoothRemain)}{batchInfo}";
+        EtaText.Text = $"已用 {Core.EtaModel.Clock(totalElapsed)} · 大约还要 {Core.EtaModel.Human(_smoothRemain)}{batchInfo}";
         UpdateBar(p);
     }
 
@@ -361,10 +361,8 @@ public partial class VideoCompressControl : UserControl
         double totalMedia = _items.Sum(x => x.DurationSec);
         if (totalMedia > 0.5)
         {
-            // Despite its name, this is done media seconds, not a fraction. It is divided by
-            // totalMedia on the next line.
-            double doneFrac = _doneMediaSec + (_current?.DurationSec ?? 0) * currentP;
-            BusyBar.Value = Math.Clamp(doneFrac / totalMedia * 100, 0, 100);
+            double doneMedia = _doneMediaSec + (_current?.DurationSec ?? 0) * currentP;
+            BusyBar.Value = Math.Clamp(doneMedia / totalMedia * 100, 0, 100);
             return;
         }
         int doneCount = _items.Count(x => x.OutputPath != null);
