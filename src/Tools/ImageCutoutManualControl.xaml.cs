@@ -402,16 +402,10 @@ public partial class ImageCutoutManualControl : UserControl
         // Division by the scale turns overlay units into source pixels. Example: at scale 0.5, an
         // overlay x of 100 becomes pixel 200.
         if (x < 0 || y < 0 || x >= _srcW || y >= _srcH) return null;
-        byte r = 0;
-        byte g = 0;
-        byte b = 0;
         // The truncating cast is safe only after the bounds check above, because x < _srcW
         // guarantees (int)x ≤ _srcW − 1.
         var pixel = _src.GetPixel((int)x, (int)y);
-        r = pixel.Red;
-        g = pixel.Green;
-        b = pixel.Blue;
-        return ((x, y), r, g, b);
+        return ((x, y), pixel.Red, pixel.Green, pixel.Blue);
     }
 
     private void ApplyPaneLayout()

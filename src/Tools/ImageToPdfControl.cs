@@ -53,13 +53,13 @@ namespace JallaVo.Tools
             if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
             if (e.Data.GetData(DataFormats.FileDrop) is not string[] files) return;
 
-            var pdfPath = files.Where(p => File.Exists(p)
+            var pdfPaths = files.Where(p => File.Exists(p)
                 && Path.GetExtension(p).Equals(".pdf", StringComparison.OrdinalIgnoreCase)).ToArray();
             var imgs = files.Where(p => File.Exists(p)
                 && _imageExts.Contains(Path.GetExtension(p).ToLowerInvariant())).ToArray();
 
             if (imgs.Length > 0) AddImages(imgs);
-            if (pdfPath.Length > 0) LoadPdf(pdfPath[0]); // 一次只预览一个 PDF
+            if (pdfPaths.Length > 0) LoadPdf(pdfPaths[0]); // 一次只预览一个 PDF
         }
 
         private void OnPickImages(object sender, RoutedEventArgs e)

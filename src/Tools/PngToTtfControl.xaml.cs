@@ -180,7 +180,7 @@ namespace JallaVo.Tools
         void OnBuild(object sender, RoutedEventArgs e)
         {
             // The button is disabled while the build runs synchronously. "finally" turns it back
-            // on from the row count, which also covers the early returns above.
+            // on from the row count, which also covers the early returns below.
             BuildBtn.IsEnabled = false;
             try
             {

@@ -470,7 +470,7 @@ namespace JallaVo.Tools
 
         // 帧很多时抽稀预览：最多解码约 60 帧，播放间隔按步长放大
         private int PreviewStride() => _frames.Count > MaxPreviewFrames
-            ? (int)Math.Ceiling(_frames.Count / 60.0) : 1;
+            ? (int)Math.Ceiling(_frames.Count / (double)MaxPreviewFrames) : 1;
 
         // ── 窗内循环播放 ───────────────────────────────
         private void StartPreview()
