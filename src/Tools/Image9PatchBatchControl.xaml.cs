@@ -424,8 +424,8 @@ namespace JallaVo.Tools
             double r0 = (double)_items[_baseIndex].W / _items[_baseIndex].H;
             // The warning is hidden only when every image's aspect ratio is within 0.001 of the
             // base image's.
-            bool mismatch = _items.All(it => Math.Abs((double)it.W / it.H - r0) < 0.001);
-            RatioWarning.Visibility = mismatch ? Visibility.Collapsed : Visibility.Visible;
+            bool allMatch = _items.All(it => Math.Abs((double)it.W / it.H - r0) < 0.001);
+            RatioWarning.Visibility = allMatch ? Visibility.Collapsed : Visibility.Visible;
         }
 
         private void RemoveFile(int index)
@@ -1190,7 +1190,7 @@ namespace JallaVo.Tools
             if (!_uiReady || _items.Count == 0 || _st == null) return;
             var picked = NinePatchPadDialog.Show(Window.GetWindow(this));
             if (picked == null) return;
-            var cfg = new NinePatchPadCfg { Mode = picked.Value.Item1, Value = picked.Value.Item2 };
+            var cfg = new NinePatchPadCfg { Mode = picked.Value.Mode, Value = picked.Value.Value };
             try
             {
                 if (_items.Count == 1)
@@ -1261,8 +1261,8 @@ namespace JallaVo.Tools
             // that is 50–150.
             var h = RustApi.InitSegment(W) ?? ((int)Math.Round(W * 0.25), (int)Math.Round(W * 0.75));
             var v = RustApi.InitSegment(H) ?? ((int)Math.Round(H * 0.25), (int)Math.Round(H * 0.75));
-            st.HSegs.Add(new StretchSegment { A = h.Item1, B = h.Item2 });
-            st.VSegs.Add(new StretchSegment { A = v.Item1, B = v.Item2 });
+            st.HSegs.Add(new StretchSegment { A = h.A, B = h.B });
+            st.VSegs.Add(new StretchSegment { A = v.A, B = v.B });
             RustApi.ClampSegs(st.HSegs, W); RustApi.ClampSegs(st.VSegs, H);
             RustApi.ClampPad(st.Pad, W, H);
             return st;
