@@ -59,7 +59,7 @@ public partial class AudioClipControl : UserControl
         _handleL.Width = _handleR.Width = _handleL.Height = _handleR.Height = 8;
 
         foreach (var f in AudioEngine.ExportFormats)
-            ExportFormat.Items.Add(new ComboBoxItem { Tag = f.Ext, Content = f.Name });
+            ExportFormat.Items.Add(new ComboBoxItem { Tag = f.Key, Content = f.Name });
         ExportFormat.SelectedIndex = 0;
 
         WaveCanvas.SizeChanged += (_, _) => { if (_buffer != null) RenderWave(); };
@@ -317,7 +317,6 @@ public partial class AudioClipControl : UserControl
 
     private double FocusX()
     {
-        double W = WaveCanvas.ActualWidth;
         if (HasSelection())
         {
             double mid = ((_selStart ?? 0) + (_selEnd ?? _duration)) / 2;
