@@ -166,9 +166,8 @@ namespace JallaVo.Tools
             if (dialog.ShowDialog() != true) return;
 
             string firstNew = null;
-            foreach (string raw in dialog.FileNames)
+            foreach (string p in dialog.FileNames)
             {
-                string p = raw;
                 if (!File.Exists(p)) continue;
                 // Duplicates are matched case-insensitively, so the same file picked with
                 // different casing is added once.

@@ -544,7 +544,7 @@ namespace JallaVo.Tools
                 // This call runs synchronously on the UI thread with dither 0. The interface stays
                 // blocked until it returns.
                 var r = MediaCore.CompressImage(item.FilePath, outPath, Format, EffectiveColors, WebpQuality,
-                    0f, BudgetPct, Cjpeg.Path);
+                    Dither, BudgetPct, Cjpeg.Path);
                 if (!r.Ok) return;
                 item.OutputPath = outPath; item.OutBytes = r.Bytes;
                 long orig = Math.Max(1L, item.OriginalBytes);
