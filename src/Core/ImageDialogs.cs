@@ -383,8 +383,8 @@ public static class ImageEditorCore
         if (mode.Contains("w")) ox = -changeW / 2;
         if (mode.Contains("n")) oy = -changeH / 2;
         var ang = o.Angle * Math.PI / 180;
-        o.X = origX + origW / 2 + (ox * Math.Cos(ang) - oy * Math.Sin(ang)) - nw / 2;
-        o.Y = origY + origH / 2 + (ox * Math.Sin(ang) + oy * Math.Cos(ang)) - nh / 2;
+        o.X = cx + (ox * Math.Cos(ang) - oy * Math.Sin(ang)) - nw / 2;
+        o.Y = cy + (ox * Math.Sin(ang) + oy * Math.Cos(ang)) - nh / 2;
     }
 
     public static void ApplyRotate(EditObject o, Point mouse)
