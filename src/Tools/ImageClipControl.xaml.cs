@@ -756,12 +756,9 @@ namespace JallaVo.Tools
         private void OnReset(object sender, RoutedEventArgs e)
         {
             if (_files.Count == 0) return;
-            _steps.Clear();
-            // Reloads the unmodified base bitmap. The record in _files was never replaced by a
-            // crop.
+            // Reloads the unmodified base bitmap, which also clears the steps and disables Save.
+            // The record in _files was never replaced by a crop.
             LoadBasePreview();
-            SaveBtn.IsEnabled = false;
-            SaveBtn.Opacity = 0.5;
         }
 
         private void OnSave(object sender, RoutedEventArgs e)
