@@ -455,6 +455,8 @@ public partial class AudioClipControl : UserControl
         if (HasSelection()) { from = _selStart!.Value; to = _selEnd!.Value; }
         else { from = _playhead >= _duration - MIN_SEL ? 0 : _playhead; to = _duration; }
 
+        // A paused or finished player still holds its output device, so it is released first.
+        _player?.Dispose();
         _player = new AudioPlayer(_buffer)
         {
             LoopSelection = LoopSwitch.IsChecked == true && HasSelection(),
